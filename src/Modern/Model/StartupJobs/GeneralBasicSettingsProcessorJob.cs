@@ -1,0 +1,133 @@
+using Kiwi.Client.Client;
+using Kiwi.Client.Client.Modules;
+using Kiwi.Client.Configuration.Types.Log;
+using Kiwi.Client.Configuration.Types.Settings;
+using Kiwi.Client.Modern.Model.Interfaces;
+using Kiwi.Client.Modules.Events;
+using Kiwi.Client.Modules.Events.Events;
+using Kiwi.Client.Modules.Events.SubscribingStructures;
+using Kiwi.Client.Modules.Interfaces.Communicators;
+using Kiwi.Client.Modules.Interfaces.Communicators.Types;
+using System;
+using System.IO;
+using System.Linq;
+using System.Reactive.Concurrency;
+using System.Reactive.Linq;
+using System.Xml.Serialization;
+
+namespace Kiwi.Client.Modern.Model.StartupJobs
+{
+	class GeneralBasicSettingsProcessorJob : IBasicSettingsSensitiveStartupJob
+	{
+
+		internal SettingsBasic BasicSettings { get; private set; }
+
+		
+		private IDisposable _onIncomingCommandDisp;
+		private IDisposable _onIncomingSettingsDisp;
+
+		public bool Startup()
+		{
+			//do nothing
+			return true;
+		}
+
+		public void Shutdown()
+		{
+			ModuleManager.Instance.SetServerCommunicator(null);
+			_onIncomingCommandDisp?.Dispose();
+			_onIncomingSettingsDisp?.Dispose();
+		}
+
+
+
+		public bool Process(SettingsBasic basicSett)
+		{
+
+			if (basicSett == null)
+			{
+				LoggerManager.Instance.Logger.LogClientMsg(this, LogCriteria.Type.Critical, "Chyba: BasicSettingsChangeHandler - Basic settings je null. Ignoruji, nic nemenim.");
+				return false;
+			}
+
+			BasicSettings = basicSett;
+
+			if (basicSett.DefaultServerCommunicator == null)
+			{
+				LoggerManager.Instance.Logger.LogClientMsg(this, LogCriteria.Type.Warning, "ServerCommunicator je null, nebude mozne komunikovat se serverem.");
+				return false;
+			}
+
+			var commModSettings = BasicSettings.ServerCommunicatorLowLevelModules.FirstOrDefault(ms => ms.Id == basicSett.DefaultServerCommunicator.SettingsDownloaderLowLevelModuleName);
+			var updCheckerModSettings = BasicSettings.ServerCommunicatorLowLevelModules.FirstOrDefault(ms => ms.Id == basicSett.DefaultServerCommunicator.CheckForUpdatesLowLevelModuleName);
+			var reporterModSettings = BasicSettings.ServerCommunicatorLowLevelModules.FirstOrDefault(ms => ms.Id == basicSett.DefaultServerCommunicator.MessageReporterLowLevelModuleName);
+
+			var newModSett = new CommunicationHighLevelModuleSettings(   basicSett.DefaultServerCommunicator
+				                                                       , commModSettings
+				                                                       , updCheckerModSettings
+																	   , reporterModSettings
+				                                                       , LoggerManager.Instance.Logger
+				                                                       , basicSett.SoftwareID
+																	   , basicSett.ClientVersion);
+
+			ModuleManager.Instance.SetServerCommunicator(newModSett);
+
+			if (ModuleManager.Instance.ServerCommunicator == null)
+			{
+				LoggerManager.Instance.Logger.LogClientMsg(this, LogCriteria.Type.Warning, "ServerCommunicator je null, nebude mozne komunikovat se serverem.");
+				return false;
+			}
+			
+			DownloadManager.Instance.CommunicationModule = ModuleManager.Instance.ServerCommunicator;
+
+			ModuleManager.Instance.RequiredModulesAdd(basicSett);
+			UpdaterManager.Instance.CheckForUpdates();
+
+
+			_onIncomingCommandDisp?.Dispose();
+			_onIncomingCommandDisp = ModuleManager.Instance.ServerCommunicator.CommandReceived.ObserveOn(Scheduler.Default).Subscribe(OnIncomingCommand);
+
+			_onIncomingSettingsDisp?.Dispose();
+			_onIncomingSettingsDisp = ModuleManager.Instance.ServerCommunicator.SettingsReceived.ObserveOn(Scheduler.Default).Subscribe(OnIncomingSettings);
+
+			return true;
+		}
+
+
+		internal static string GetDefaultSettingsStr(SettingsBasic basicSettings)
+		{
+			if (basicSettings.DefaultConfigLocation != null && File.Exists(basicSettings.DefaultConfigLocation.LocalPath))
+			{
+				return File.ReadAllText(basicSettings.DefaultConfigLocation.LocalPath);
+			}
+			return string.Empty;
+		}
+
+
+		private string DefaultSettingsStr => GetDefaultSettingsStr(BasicSettings);
+
+
+		private void OnIncomingCommand(ClientCommand command)
+		{
+			EventBus.Instance.SendEvent("client", "GeneralBasicSettingsProcessorJob", "1", new IncomingClientCommandEvent(command));
+		}
+
+		private void OnIncomingSettings(string loadedSettings)
+		{
+			var loadResult = SettingsManager.Instance.LoadCompleteSettings(loadedSettings, DefaultSettingsStr);
+
+			if (string.IsNullOrEmpty(loadedSettings) || !loadResult.Result.OK)
+			{
+				LoggerManager.Instance.Logger.LogClientMsg(this, LogCriteria.Type.Critical, "Spatny format settings, chyba pri nacitani. Pravdepodobne nebudou kompletni.");
+				return;
+			}
+
+			if (!string.IsNullOrEmpty(BasicSettings.ConfigLocation.LocalPath))
+			{
+				LoggerManager.Instance.Logger.LogClientMsg(this, LogCriteria.Type.Debug, "Ukladam nove stazene complete settings pro priste: " + BasicSettings.ConfigLocation.LocalPath);
+				File.WriteAllText(BasicSettings.ConfigLocation.LocalPath, loadResult.Source);
+			}
+		}
+
+	}
+}
