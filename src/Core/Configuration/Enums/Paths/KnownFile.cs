@@ -1,0 +1,7 @@
+namespace Kiwi.Client.Configuration.Enums.Paths
+{
+    public enum KnownFile
+    {
+        UserScriptAnalyticsModern
+    }
+}

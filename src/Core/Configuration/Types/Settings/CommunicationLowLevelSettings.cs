@@ -1,0 +1,6 @@
+namespace Kiwi.Client.Configuration.Types.Settings
+{
+    public class CommunicationLowLevelSettings : SettingsBase
+    {
+    }
+}

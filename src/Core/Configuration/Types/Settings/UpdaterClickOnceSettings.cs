@@ -1,0 +1,7 @@
+namespace Kiwi.Client.Configuration.Types.Settings
+{
+    public class UpdaterClickOnceSettings
+    {
+        public RepeatDefinition Timing { get; set; }
+    }
+}

@@ -1,0 +1,26 @@
+using System;
+using System.Windows;
+
+namespace Kiwi.Client.Modules.ClientInterface
+{
+    /// <summary>
+    /// Gives the visual controller the display of a named media module, through the handler that
+    /// the client sets.
+    /// </summary>
+    public class BrushCreator
+    {
+        private static readonly object INSTANCE_LOCK = new object();
+        private static BrushCreator _instance;
+
+        public static BrushCreator Instance
+        {
+            get { lock (INSTANCE_LOCK) { return _instance ?? (_instance = new BrushCreator()); } }
+        }
+
+        public Func<string, Size, UIElement> NamedMediaModuleDisplayRequestHandler { get; set; }
+
+        private BrushCreator()
+        {
+        }
+    }
+}

@@ -1,0 +1,11 @@
+namespace Kiwi.Client.Modules.Interfaces.Base.Types
+{
+    public enum ModuleState
+    {
+        Created,
+        Initialized,
+        Unloaded,
+
+        UNLOADED = Unloaded
+    }
+}
