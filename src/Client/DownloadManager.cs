@@ -5,28 +5,20 @@ namespace Kiwi.Client.Client
     using Kiwi.Client.Common;
     using Kiwi.Client.Common.Attributes;
     using Kiwi.Client.Common.Attributes.Enums;
-    using Kiwi.Client.Common.Config;
-    using Kiwi.Client.Common.Exceptions;
     using Kiwi.Client.Common.Interfaces;
-    using Kiwi.Client.Common.MessagesWpfControl;
     using Kiwi.Client.Common.Shared.Networking;
     using Kiwi.Client.Common.Utils;
     using Kiwi.Client.Configuration;
-    using Kiwi.Client.Configuration.CompositeSettings;
     using Kiwi.Client.Configuration.Confman;
     using Kiwi.Client.Configuration.Enums.Paths;
     using Kiwi.Client.Configuration.Types.Log;
     using Kiwi.Client.Configuration.Types.Settings;
     using Kiwi.Client.Modules.Events;
     using Kiwi.Client.Modules.Events.Events;
-    using Kiwi.Client.Modules.Interfaces.Base.Events;
-    using Kiwi.Client.Modules.Interfaces.Base.Exceptions;
-    using Kiwi.Client.Modules.Interfaces.Base.Resource;
     using Kiwi.Client.Modules.Interfaces.Base.Types;
     using Kiwi.Client.Modules.Interfaces.Communicators.Interfaces;
     using Kiwi.Client.Modules.Interfaces.Communicators.Types;
 
-    using Module.BasicController;
 
     using System;
     using System.Collections.Generic;

@@ -7,16 +7,12 @@ using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using System.Security;
 using System.Threading.Tasks;
-using Kiwi.Client.Client.Commands.Modern;
-using Kiwi.Client.Client.Media;
 using Kiwi.Client.Common.Types.Modern;
 using Kiwi.Client.Configuration.Types.Log;
-using Kiwi.Client.Modules.Controller;
 using Kiwi.Client.Modules.Controllers.Modern;
 using Kiwi.Client.Modules.Events;
 using Kiwi.Client.Modules.Events.Events;
 using Kiwi.Client.Modules.Interfaces.Controller;
-using Kiwi.Client.Modules.Security;
 using Kiwi.Client.Modules.Tasks.Tasks;
 
 namespace Kiwi.Client.Client

@@ -17,13 +17,10 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Deployment.Application;
 using Kiwi.Client.Client.Modules;
-using Kiwi.Client.Common.Configuration.Types;
-using Kiwi.Client.Common.Shared.ModuleInterface;
 using Kiwi.Client.Common.Shared.Networking;
 using Kiwi.Client.Modules.Events;
 using Kiwi.Client.Modules.Events.Events;
 using Kiwi.Client.Modules.Interfaces.Communicators.Types;
-using SharpRaven;
 using Config = Kiwi.Client.Configuration.Types;
 
 namespace Kiwi.Client.Client

@@ -5,8 +5,6 @@ using System.Windows;
 using Kiwi.Client.Client;
 using Kiwi.Client.Modern.Model.Interfaces;
 using Kiwi.Client.Modern.Model.StartupJobs;
-using Kiwi.Client.Modern.Model.StartupJobs.Notifications;
-using Kiwi.Client.Modern.Model.StartupJobs.Notifications.SystemCheckSucessNotifications;
 using Subscription = System.Reactive.Disposables.SerialDisposable;
 using ShutdownMode = System.Windows.ShutdownMode;
 

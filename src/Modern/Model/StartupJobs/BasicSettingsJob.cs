@@ -25,7 +25,7 @@ namespace Kiwi.Client.Modern.Model.StartupJobs
 
         public IBasicSettingsSensitiveStartupJob[] Children { get; }
 
-        public BasicSettingsJob(IBasicSettingsSensitiveStartupJob[] children)
+        public BasicSettingsJob(params IBasicSettingsSensitiveStartupJob[] children)
         {
             Children = children;
             _basicSettingsLoader = new BasicSettingsLoader();

@@ -10,11 +10,8 @@ using Kiwi.Client.Configuration.Types.Settings;
 using Kiwi.Client.Modern.Model.Interfaces;
 using Kiwi.Client.Modules.Events;
 using Kiwi.Client.Modules.Events.Events;
-using Kiwi.Client.Modules.Events.SubscribingStructures;
 using Kiwi.Client.Modules.Interfaces.Communicators;
 using Kiwi.Client.Modules.Interfaces.Communicators.Types;
-using Kiwi.Client.Modules.Interfaces.Updaters;
-using Kiwi.Client.Modules.Interfaces.Updaters.Settings;
 
 namespace Kiwi.Client.Modern.Model.StartupJobs
 {

@@ -2,7 +2,7 @@ using System;
 using System.Reactive.Concurrency;
 using System.Reactive.Linq;
 using Kiwi.Client.Client;
-using Kiwi.Client.Configuration.Types.Log.LogCriteria;
+using static Kiwi.Client.Configuration.Types.Log.LogCriteria;
 using Kiwi.Client.Configuration.Types.Settings;
 using Kiwi.Client.Modern.Model.Interfaces;
 using Kiwi.Client.Modern.Model.Settings;
@@ -23,7 +23,7 @@ namespace Kiwi.Client.Modern.Model.StartupJobs
         {
         }
 
-        public CompleteSettingsJob(ICompleteSettingsSensitiveStartupJob[] children)
+        public CompleteSettingsJob(params ICompleteSettingsSensitiveStartupJob[] children)
         {
             Children = children;
             var jchildren = (IStartupJob[]) children;

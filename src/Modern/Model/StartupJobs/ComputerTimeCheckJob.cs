@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using Kiwi.Client.Client;
 using Kiwi.Client.Common.Shared.TimeServices;
-using Kiwi.Client.Configuration.Types.Log.LogCriteria;
+using static Kiwi.Client.Configuration.Types.Log.LogCriteria;
 using Kiwi.Client.Configuration.Types.Settings;
 using Kiwi.Client.Modern.Model.Interfaces;
 using Kiwi.Client.Modern.View;

@@ -5,7 +5,6 @@ using Kiwi.Client.Configuration.Types.Settings;
 using Kiwi.Client.Modern.Model.Interfaces;
 using Kiwi.Client.Modules.Events;
 using Kiwi.Client.Modules.Events.Events;
-using Kiwi.Client.Modules.Events.SubscribingStructures;
 using Kiwi.Client.Modules.Interfaces.Communicators;
 using Kiwi.Client.Modules.Interfaces.Communicators.Types;
 using System;

@@ -17,12 +17,10 @@ using Kiwi.Client.Modern.Model.Interfaces;
 using Kiwi.Client.Modules.Interfaces.Base;
 using Kiwi.Client.Modules.Interfaces.Base.Types;
 using Kiwi.Client.Modules.Interfaces.Communicators;
-using Kiwi.Client.Modules.Interfaces.Communicators.Settings;
 using Kiwi.Client.Modules.Interfaces.Media.Interfaces;
 using Kiwi.Client.Modules.Interfaces.Media.Settings;
 using Kiwi.Client.Modules.Interfaces.Tasks;
 using Kiwi.Client.Modules.Interfaces.Tasks.Settings;
-using Kiwi.Client.Modules.Interfaces.Updaters;
 
 namespace Kiwi.Client.Modern.Model.StartupJobs
 {

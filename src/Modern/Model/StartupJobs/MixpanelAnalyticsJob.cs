@@ -11,14 +11,12 @@ using Kiwi.Client.MixpanelAnalytics;
 using Kiwi.Client.Modern.Model.Interfaces;
 using Kiwi.Client.Modules.Events;
 using Kiwi.Client.Modules.Events.Events;
-using Kiwi.Client.Modules.Events.SubscribingStructures;
 using Kiwi.Client.Modules.Interfaces.Communicators;
 using Kiwi.Client.Modules.Interfaces.Communicators.Types;
 using Kiwi.Client.Modules.Interfaces.Media.Interfaces;
 using Kiwi.Client.Modules.Interfaces.Media.Settings;
 using Kiwi.Client.Modules.Interfaces.Tasks;
 using Kiwi.Client.Modules.Interfaces.Tasks.Settings;
-using Kiwi.Client.Modules.Interfaces.Updaters;
 
 namespace Kiwi.Client.Modern.Model.StartupJobs
 {

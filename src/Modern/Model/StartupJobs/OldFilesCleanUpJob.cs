@@ -27,16 +27,16 @@ namespace Kiwi.Client.Modern.Model.StartupJobs
             _tasks = new List<CancellableTask>
                      {
                              new CancellableTask(token =>
-                                                 OldFilesHelper.DeleteOlderThanAsync(Confman.PathDirectory.GetFolderPath(Configuration.Enums.Paths.KnownFolder.ClientLogDirectory), LOG_RETAIN_MONTHS,
+                                                 OldFilesHelper.DeleteOlderThanAsync(Configuration.Confman.PathDirectory.GetFolderPath(Configuration.Enums.Paths.KnownFolder.ClientLogDirectory), LOG_RETAIN_MONTHS,
                                                                                      OldFilesHelper.Strategy.CreationTime, token)),
                              new CancellableTask(token =>
-                                                 OldFilesHelper.DeleteOlderThanAsync(Confman.PathDirectory.GetFolderPath(Configuration.Enums.Paths.KnownFolder.CrashDumpDirectory), DUMP_RETAIN_MONTHS,
+                                                 OldFilesHelper.DeleteOlderThanAsync(Configuration.Confman.PathDirectory.GetFolderPath(Configuration.Enums.Paths.KnownFolder.CrashDumpDirectory), DUMP_RETAIN_MONTHS,
                                                                                      OldFilesHelper.Strategy.CreationTime, token)),
                              new CancellableTask(token =>
-                                                 OldFilesHelper.CleanupFolderAsync(Confman.PathDirectory.GetFolderPath(Configuration.Enums.Paths.KnownFolder.CrashDumpDirectory), "*.tmp", token)),
+                                                 OldFilesHelper.CleanupFolderAsync(Configuration.Confman.PathDirectory.GetFolderPath(Configuration.Enums.Paths.KnownFolder.CrashDumpDirectory), "*.tmp", token)),
                              new CancellableTask(token => CleanTemp(token)),
                              new CancellableTask(token =>
-                                                 OldFilesHelper.DeleteOldUnlessEnoughSpaceAsync(Confman.PathDirectory.GetFolderPath(Configuration.Enums.Paths.KnownFolder.ContentDirectory),
+                                                 OldFilesHelper.DeleteOldUnlessEnoughSpaceAsync(Configuration.Confman.PathDirectory.GetFolderPath(Configuration.Enums.Paths.KnownFolder.ContentDirectory),
                                                                                                 GlobalSettings.Instance.DeleteOldContentInPercent, GlobalSettings.Instance.DeleteOldContentInMonths, token)),
                              new CancellableTask(token => OldFilesHelper.DeleteContentAsync(PPTVIEW_TEMPS, token)),
                      };
@@ -70,7 +70,7 @@ namespace Kiwi.Client.Modern.Model.StartupJobs
 
         private static Task CleanTemp(CancellationToken token)
         {
-            return OldFilesHelper.CleanupFolderAsync(Confman.PathDirectory.GetFolderPath(Configuration.Enums.Paths.KnownFolder.ClientTemp), token);
+            return OldFilesHelper.CleanupFolderAsync(Configuration.Confman.PathDirectory.GetFolderPath(Configuration.Enums.Paths.KnownFolder.ClientTemp), token);
         }
 
         private static readonly FilePath[] PPTVIEW_TEMPS =

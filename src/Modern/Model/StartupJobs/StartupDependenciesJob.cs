@@ -47,7 +47,7 @@ namespace Kiwi.Client.Modern.Model.StartupJobs
 
         private void CheckDependencies()
         {
-            var notRegisteredDependencies = Confman.ExternalApplicationDirectory.GetInitializationMessagesFailed().ToArray();
+            var notRegisteredDependencies = Configuration.Confman.ExternalApplicationDirectory.GetInitializationMessagesFailed().ToArray();
             if (GlobalSettings.Instance.CheckDependeciesOnFirstRun &&
                 notRegisteredDependencies.Length != 0 &&
                 ApplicationDeployment.IsNetworkDeployed &&
@@ -60,7 +60,7 @@ namespace Kiwi.Client.Modern.Model.StartupJobs
 
         private void CheckDataFolder()
         {
-            var kiwiDataPath = Confman.PathDirectory.GetFolderPath(Configuration.Enums.Paths.KnownFolder.DataDirectory);
+            var kiwiDataPath = Configuration.Confman.PathDirectory.GetFolderPath(Configuration.Enums.Paths.KnownFolder.DataDirectory);
 
             if (!Directory.Exists(kiwiDataPath))
                 Directory.CreateDirectory(kiwiDataPath);

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using Kiwi.Client.Client;
-using Kiwi.Client.Configuration.Types.Log.LogCriteria;
+using static Kiwi.Client.Configuration.Types.Log.LogCriteria;
 using Kiwi.Client.Modern.Model.Interfaces;
 
 namespace Kiwi.Client.Modern.Model.StartupJobs
@@ -10,7 +10,7 @@ namespace Kiwi.Client.Modern.Model.StartupJobs
         private readonly List<IStartupJob> _shutdownJobs = new List<IStartupJob>();
         internal IStartupJob[] Jobs { get; }
 
-        public StartupJobsRunner(IStartupJob[] jobs)
+        public StartupJobsRunner(params IStartupJob[] jobs)
         {
             Jobs = jobs;
         }

@@ -6,7 +6,6 @@ using Kiwi.Client.Modern.Model.Interfaces;
 using Kiwi.Client.Modules.Events;
 using Kiwi.Client.Modules.Events.Events;
 using Kiwi.Client.Modules.Interfaces.Base;
-using Kiwi.Client.Modules.Interfaces.Base.Interfaces.Settings;
 using Kiwi.Client.Modules.Interfaces.Base.Types;
 using Kiwi.Client.Modules.Interfaces.Tasks.Interfaces;
 using Kiwi.Client.Modules.Interfaces.Tasks.Settings;

@@ -1,10 +1,12 @@
 namespace Kiwi.Client.Modules.Interfaces.Base.Types
 {
+    /// <summary>
+    /// A module is Unloaded until its Init succeeds, and again after Unload.
+    /// </summary>
     public enum ModuleState
     {
-        Created,
-        Initialized,
         Unloaded,
+        Initialized,
 
         UNLOADED = Unloaded
     }
