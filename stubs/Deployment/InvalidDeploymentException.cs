@@ -1,0 +1,24 @@
+// Stand-in for ClickOnce's System.Deployment.Application.InvalidDeploymentException (.NET
+// Framework's System.Deployment), whose Mono counterpart is empty; compiled only where the OS is
+// not Windows. Thrown by ApplicationDeployment.CurrentDeployment when the application was not
+// deployed through ClickOnce.
+namespace System.Deployment.Application
+{
+    [Serializable]
+    public class InvalidDeploymentException : SystemException
+    {
+        public InvalidDeploymentException()
+        {
+        }
+
+        public InvalidDeploymentException(string message)
+            : base(message)
+        {
+        }
+
+        public InvalidDeploymentException(string message, Exception innerException)
+            : base(message, innerException)
+        {
+        }
+    }
+}
