@@ -265,7 +265,7 @@ namespace Kiwi.Client.Client
                             Directory.CreateDirectory((string)PathDirectory.GetFolderPath(KnownFolder.ApplicationLocal, "subtitles"));
                         }
 
-                        path = (string)PathDirectory.GetFolderPath(KnownFolder.ApplicationLocal, string.Format("subtitles\\{0}", HttpUtility.UrlDecode(required.UriPath.Segments.Last())));
+                        path = (string)PathDirectory.GetFolderPath(KnownFolder.ApplicationLocal, Path.Combine("subtitles", HttpUtility.UrlDecode(required.UriPath.Segments.Last())));
 
                         XmlDocument xmlDoc = new XmlDocument();
                         XmlNode docNode = xmlDoc.CreateXmlDeclaration("1.0", "UTF-8", null);
@@ -282,7 +282,7 @@ namespace Kiwi.Client.Client
                                 productsNode.AppendChild(address);
                             }
 
-                        xmlDoc.Save((string)PathDirectory.GetFolderPath(KnownFolder.ApplicationLocal, string.Format("subtitles\\{0}.xml", HttpUtility.UrlDecode(required.UriPath.Segments.Last()))));
+                        xmlDoc.Save((string)PathDirectory.GetFolderPath(KnownFolder.ApplicationLocal, Path.Combine("subtitles", HttpUtility.UrlDecode(required.UriPath.Segments.Last()) + ".xml")));
                     }
                     catch (System.Exception ex)
                     {
@@ -453,7 +453,7 @@ namespace Kiwi.Client.Client
             }
 
             int indexOfZip = medium.Location.LocalPath.IndexOf(".zip", StringComparison.InvariantCultureIgnoreCase);
-            int indexOfToken = medium.Location.LocalPath.LastIndexOf(@"\", StringComparison.InvariantCultureIgnoreCase);
+            int indexOfToken = medium.Location.LocalPath.LastIndexOf(Path.DirectorySeparatorChar.ToString(), StringComparison.InvariantCultureIgnoreCase);
             string fileNameWithUnderscore = medium.Location.LocalPath.Remove(indexOfZip).Remove(0, indexOfToken + 1);
 
             string targetPath = Path.Combine((string)PathDirectory.GetFolderPath(KnownFolder.ApplicationLocal), "components", fileNameWithUnderscore);

@@ -133,8 +133,8 @@ namespace Kiwi.Client.Client
         /// </summary>
         public Task<Dictionary<ModuleUpdateDefinition, bool>> DownloadUpdates(List<ModuleUpdateDefinition> download)
         {
-            var useThisTask = false;
-            var task = Task.Factory.StartNew(() =>
+            Task<Dictionary<ModuleUpdateDefinition, bool>> task = null;
+            task = new Task<Dictionary<ModuleUpdateDefinition, bool>>(() =>
             {
                 Dictionary<ModuleUpdateDefinition, bool> result = new Dictionary<ModuleUpdateDefinition, bool>();
 
@@ -147,7 +147,9 @@ namespace Kiwi.Client.Client
                         {
                             if (!_UpdateRunning)
                             {
-                                useThisTask = true;
+                                // Only a task that got past the busy check is stored, so a
+                                // rejected call does not overwrite the task of the running one.
+                                _CurrentUpdates = task;
                                 _UpdateRunning = true;
 
                                 // DownloadModule returns a completion task plus per-module
@@ -178,12 +180,7 @@ namespace Kiwi.Client.Client
                 return result;
             });
 
-            // Only a task that got past the busy check is stored, so a rejected call does not
-            // overwrite the task of the running one.
-            if (useThisTask)
-            {
-                _CurrentUpdates = task;
-            }
+            task.Start();
 
             return task;
         }
@@ -194,8 +191,8 @@ namespace Kiwi.Client.Client
         /// </summary>
         public Task<bool> DownloadUpdate(ModuleUpdateDefinition download)
         {
-            var useThisTask = false;
-            var task = Task.Factory.StartNew(() =>
+            Task<bool> task = null;
+            task = new Task<bool>(() =>
             {
                 bool result = false;
 
@@ -208,7 +205,7 @@ namespace Kiwi.Client.Client
                         {
                             if (!_UpdateRunning)
                             {
-                                useThisTask = true;
+                                _CurrentUpdate = task;
                                 _UpdateRunning = true;
 
                                 Tuple<Task<bool>, IObservable<DownloadState>> _res = DownloadManager.Instance.DownloadModule(
@@ -232,10 +229,7 @@ namespace Kiwi.Client.Client
                 return result;
             });
 
-            if (useThisTask)
-            {
-                _CurrentUpdate = task;
-            }
+            task.Start();
 
             return task;
         }
@@ -330,8 +324,8 @@ namespace Kiwi.Client.Client
         {
             // Same pattern as the module downloads, but under _lockCOObject, and the inner check
             // repeats both AllowUpdating and the running flag.
-            var useThisTask = false;
-            var task = Task.Factory.StartNew(() =>
+            Task<bool> task = null;
+            task = new Task<bool>(() =>
             {
                 bool result = false;
 
@@ -344,7 +338,7 @@ namespace Kiwi.Client.Client
                         // UpdatePlatformResponseEvent.
                         if (AllowUpdating && !_ClickOnceUpdateRunning)
                         {
-                            useThisTask = true;
+                            _CurrentClickOnceUpdate = task;
                             UpdateCheckInfo uci = null;
                             if (ApplicationDeployment.IsNetworkDeployed)
                             {
@@ -402,10 +396,7 @@ namespace Kiwi.Client.Client
                 return result;
             });
 
-            if (useThisTask)
-            {
-                _CurrentClickOnceUpdate = task;
-            }
+            task.Start();
 
 
             return task;

@@ -27,6 +27,7 @@ namespace Kiwi.Client.Configuration.Confman
                 case KnownFolder.ClientLogDirectory:
                     return Path.Combine(DataRoot, "Logs");
                 case KnownFolder.Content:
+                case KnownFolder.ApplicationLocal: // the subtitles and components that SolveSubtitles reads under Content
                     return Path.Combine(DataRoot, "Content");
                 case KnownFolder.ClientTemp:
                     return Path.Combine(DataRoot, "Temp");

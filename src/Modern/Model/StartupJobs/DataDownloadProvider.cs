@@ -116,10 +116,18 @@ namespace Kiwi.Client.Modern.Model.StartupJobs
         }
 
         private readonly object _onlyOneDownloadAtTime = new object();
+        // Mono has no WPF: there the progress window is not made.
+        private readonly Ui _ui = Type.GetType("Mono.Runtime") == null ? NewUi() : null;
+
+        private static Ui NewUi()
+        {
+            return new Ui();
+        }
 
         public void Shutdown()
         {
             _isShutdown = true;
+            _ui?.CloseWindow();
         }
 
         internal Medium OnClientDataRequest(MediumSettings ml, Subject<Shared.DownloadState> progressSubj)
@@ -150,9 +158,15 @@ namespace Kiwi.Client.Modern.Model.StartupJobs
 
                     var downloadManager = DownloadManager.Instance.DownloadData(ml, toDir);
 
-                    var progressSubs = downloadManager.State.ObserveOn(Scheduler.Default).Subscribe(o => progressSubj.OnNext(o));
+                    _ui?.TaskQueued(ml);
+                    var progressSubs = downloadManager.State.ObserveOn(Scheduler.Default).Subscribe(o =>
+                    {
+                        progressSubj.OnNext(o);
+                        _ui?.DownloadProgress(ml, o);
+                    });
 
                     resultMedium = downloadManager.Task.Result;
+                    _ui?.TaskFinished(ml);
 
                     progressSubs.Dispose();
                 }

@@ -26,10 +26,11 @@ namespace Kiwi.Client.Modern.Model.StartupJobs
 {
 	class GeneralCompleteSettingsJob : ICompleteSettingsSensitiveStartupJob
 	{
-		private const string SubtitlesFolderPath = "C:\\kiwi-platform\\content\\subtitles";
+		private static string SubtitlesFolderPath => PathDirectory.GetFolderPath(KnownFolder.Content, "subtitles");
 
 
 		private SettingsComplete CompleteSettings { get; set; }
+		private readonly Dictionary<Updater, IDisposable> _updaters = new Dictionary<Updater, IDisposable>();
 
 		
 
@@ -41,6 +42,7 @@ namespace Kiwi.Client.Modern.Model.StartupJobs
 
 		public void Shutdown()
 		{
+			UnloadUpdaters(_updaters);
 		}
 
 
@@ -73,7 +75,14 @@ namespace Kiwi.Client.Modern.Model.StartupJobs
 			ModuleManager.Instance.RequiredModulesAdd(completeSett);
 			UpdaterManager.Instance.CheckForUpdates();
 
-			BrushCreator.Instance.NamedMediaModuleDisplayRequestHandler = (moduleName, contentSize) => NamedMediaModuleDisplayRequestHandler(completeSett, moduleName, contentSize);
+			try
+			{
+				SetNamedMediaModuleDisplayRequestHandler(completeSett);
+			}
+			catch (FileNotFoundException ex) // no WPF (Mono): no media module displays
+			{
+				LoggerManager.Instance.Logger.LogClientMsg(this, LogCriteria.Type.Warning, ex);
+			}
 
 			SolveSubtitles(completeSett);
 
@@ -98,6 +107,13 @@ namespace Kiwi.Client.Modern.Model.StartupJobs
 
 			InitializeTasks(completeSett);
 
+			UnloadUpdaters(_updaters);
+			foreach (var updaterSett in completeSett.Updaters)
+			{
+				var updater = new Updater();
+				_updaters.Add(updater, updater.UpdateFinishedObs().Subscribe(results => results.ForEach(r => LoggerManager.Instance.Logger.LogClientMsg(this, LogCriteria.Type.Info, "Vysledek aktualizace: " + r))));
+				updater.StartChecking(updaterSett);
+			}
 
 
 			CompleteSettings = completeSett;
@@ -142,6 +158,11 @@ namespace Kiwi.Client.Modern.Model.StartupJobs
 
 		}
 
+
+		private static void SetNamedMediaModuleDisplayRequestHandler(SettingsComplete completeSett)
+		{
+			BrushCreator.Instance.NamedMediaModuleDisplayRequestHandler = (moduleName, contentSize) => NamedMediaModuleDisplayRequestHandler(completeSett, moduleName, contentSize);
+		}
 
 		private static UIElement NamedMediaModuleDisplayRequestHandler(SettingsComplete completeSett, string moduleName, Size contentSize)
 		{
@@ -196,7 +217,7 @@ namespace Kiwi.Client.Modern.Model.StartupJobs
 				}
 
 				
-				if (Directory.Exists(PathDirectory.GetFolderPath(KnownFolder.Content) + "subtitles"))
+				if (Directory.Exists(SubtitlesFolderPath))
 				{
 					var contentSubtitlesDirList = Directory.GetFiles(SubtitlesFolderPath).ToList();
 
