@@ -126,6 +126,8 @@ namespace Kiwi.Client.Modern.Model.StartupJobs
 				LoggerManager.Instance.Logger.LogClientMsg(this, LogCriteria.Type.Debug, "Ukladam nove stazene complete settings pro priste: " + BasicSettings.ConfigLocation.LocalPath);
 				File.WriteAllText(BasicSettings.ConfigLocation.LocalPath, loadResult.Source);
 			}
+
+			EventBus.Instance.SendEvent("client", "GeneralBasicSettingsProcessorJob", "1", new SettingsReceivedEvent());
 		}
 
 	}

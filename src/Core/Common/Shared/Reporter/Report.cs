@@ -10,6 +10,8 @@ namespace Kiwi.Client.Common.Shared.Reporter
         public string MachineName { get; set; }
         public string OperatingSystem { get; set; }
         public int ProcessorCount { get; set; }
+        public ulong TotalMemory { get; set; }
+        public ulong AvailableMemory { get; set; }
         public List<DriveReport> Drives { get; set; } = new List<DriveReport>();
     }
 
