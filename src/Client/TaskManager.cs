@@ -5,6 +5,7 @@ using Kiwi.Client.ClientTasks;
 using Kiwi.Client.Configuration.Types.Log;
 using Kiwi.Client.Configuration.Types.Settings;
 using Kiwi.Client.Modules.Interfaces.Base;
+using Kiwi.Client.Modules.Interfaces.Base.Types;
 using Kiwi.Client.Modules.Interfaces.Tasks.Interfaces;
 using Kiwi.Client.Modules.Interfaces.Tasks.Settings;
 
@@ -30,8 +31,8 @@ namespace Kiwi.Client.Client
         }
 
         /// <summary>
-        /// For each task settings: gets its task module, runs its outdated runs and schedules its
-        /// timetable. ClientTask initialises the module before its first run.
+        /// For each task settings: gets its task module and initialises it (ClientTask reads the
+        /// module's saved runs under its id), runs its outdated runs and schedules its timetable.
         /// </summary>
         public void SetTasks(List<TaskModuleSettings> tasks)
         {
@@ -43,6 +44,12 @@ namespace Kiwi.Client.Client
                     if (module == null)
                     {
                         LoggerManager.Instance.Logger.LogClientMsg(this, LogCriteria.Type.Error, "Nenalezen task modul: " + settings.Type);
+                        continue;
+                    }
+
+                    if (module.Init(settings) != InitResult.OK)
+                    {
+                        LoggerManager.Instance.Logger.LogClientMsg(this, LogCriteria.Type.Error, "Task modul se nepodarilo inicializovat: " + settings.Type);
                         continue;
                     }
 

@@ -225,7 +225,7 @@ namespace Kiwi.Client.ClientTasks
 
                 switch (OutdatedRunType)
                 {
-                    case TaskSettings.OutDatedRunCall.List:
+                    case TaskSettings.OutDatedRunCall.OnlyLast:
                         var lessThenNow = actualQueue.Where(o => o.Item2 != null).ToList();
 
                         for (int i = 0; i < lessThenNow.Count; i++)
@@ -234,7 +234,7 @@ namespace Kiwi.Client.ClientTasks
                         }
                         break;
 
-                    case TaskSettings.OutDatedRunCall.OnlyLast:
+                    case TaskSettings.OutDatedRunCall.List:
                         var only = actualQueue.FirstOrDefault(times => times.Item2 != null);
                         if (only != null)
                         {

@@ -1,0 +1,102 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+using Kiwi.Client.Client;
+using Kiwi.Client.Configuration.Confman;
+using Kiwi.Client.Configuration.Types;
+using Kiwi.Client.Configuration.Types.Settings;
+using Kiwi.Client.Modern.Model.StartupJobs;
+using Kiwi.Client.Modules.Interfaces.Tasks.Settings;
+using Xunit;
+
+namespace Kiwi.Client.Tests
+{
+    public class ScheduledTasksTests : IDisposable
+    {
+        private readonly MemoryLogDevice _log = TestSupport.UseMemoryLogger();
+        private readonly string _id = "test-" + Guid.NewGuid().ToString("N");
+
+        public ScheduledTasksTests()
+        {
+            PathDirectory.DataRoot = TestSupport.NewTempDir();
+            SettingsManager.Instance.LoadBasicSettings(SettingsManager.CreateDefaultBasicSettingsString()).Wait();
+            new ModuleProviderJob().Startup();
+        }
+
+        private string RunsFile => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Tasks", _id + ".txt");
+
+        private int Runs(string kind = "prepnul") => _log.Messages.Count(m => m.Contains("Task.ScreenStandby: " + kind));
+
+        private static DateTime WholeSecondsAgo(double seconds)
+        {
+            var t = DateTime.Now.AddSeconds(-seconds);
+            return new DateTime(t.Year, t.Month, t.Day, t.Hour, t.Minute, t.Second);
+        }
+
+        private void SetTask(TaskSettings.OutDatedRunCall outdated, long? totalRunsLimit, RepeatDefinition repeat, TimeSpan? duration = null)
+        {
+            var settings = new TaskSettings("Task.ScreenStandby", _id) { OutdatedRun = outdated, TotalRunsLimit = totalRunsLimit };
+            settings.TimeTable.Add(new RunDefinition(repeat, duration));
+            TaskManager.Instance.SetTasks(new List<TaskModuleSettings> { new TaskModuleSettings(settings, LoggerManager.Instance.Logger) });
+        }
+
+        public void Dispose()
+        {
+            TaskManager.Instance.UnloadTasks().Wait();
+            File.Delete(RunsFile);
+        }
+
+        [Fact]
+        public void Task_RunsOnTimeThroughQuartzAndKeepsItsCount()
+        {
+            var started = DateTime.Now;
+            SetTask(TaskSettings.OutDatedRunCall.DoNothing, null, new RepeatDefinition(null, null, TimeSpan.FromSeconds(1), 3), TimeSpan.FromSeconds(5));
+
+            Assert.True(TestSupport.WaitFor(() => Runs("prepnul bych obrazovky do standby (duration=00:00:05") == 3));
+            Assert.InRange((DateTime.Now - started).TotalSeconds, 1.8, 8);
+            TestSupport.WaitFor(() => File.Exists(RunsFile) && File.ReadAllText(RunsFile).Contains("<RunsCount>3<"));
+            Assert.Equal("3", XDocument.Load(RunsFile).Descendants("RunsCount").Single().Value);
+        }
+
+        [Fact]
+        public void UnloadTasks_StopsFurtherRuns()
+        {
+            SetTask(TaskSettings.OutDatedRunCall.DoNothing, null, new RepeatDefinition(null, null, TimeSpan.FromSeconds(1), null));
+            Assert.True(TestSupport.WaitFor(() => Runs() >= 1));
+
+            TaskManager.Instance.UnloadTasks().Wait();
+            var runs = Runs();
+            System.Threading.Thread.Sleep(2500);
+
+            Assert.Equal(runs, Runs());
+        }
+
+        [Fact]
+        public void SavedRuns_AreReadBackByTheNextClientTaskOfTheModule()
+        {
+            var repeat = new RepeatDefinition(WholeSecondsAgo(600), null, TimeSpan.FromHours(1), null);
+            SetTask(TaskSettings.OutDatedRunCall.List, null, repeat);
+            Assert.Equal(1, Runs("zpetne spusteni"));
+            TaskManager.Instance.UnloadTasks().Wait();
+
+            SetTask(TaskSettings.OutDatedRunCall.List, null, new RepeatDefinition(repeat.Start, null, TimeSpan.FromHours(1), null));
+
+            Assert.Equal(1, Runs("zpetne spusteni"));
+        }
+
+        [Theory]
+        [InlineData(TaskSettings.OutDatedRunCall.OnlyLast, null, null, 1)]
+        [InlineData(TaskSettings.OutDatedRunCall.List, null, null, 6)]
+        [InlineData(TaskSettings.OutDatedRunCall.List, 2L, null, 2)]
+        [InlineData(TaskSettings.OutDatedRunCall.List, null, 3L, 3)]
+        [InlineData(TaskSettings.OutDatedRunCall.DoNothing, null, null, 0)]
+        public void MissedRuns_RunOnLoadAsOutdatedRunAndLimitsSay(TaskSettings.OutDatedRunCall outdated, long? totalRunsLimit, long? repeatCount, int expected)
+        {
+            SetTask(outdated, totalRunsLimit, new RepeatDefinition(WholeSecondsAgo(330), null, TimeSpan.FromMinutes(1), repeatCount));
+
+            Assert.Equal(expected, Runs("zpetne spusteni"));
+        }
+    }
+}
