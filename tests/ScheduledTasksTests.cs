@@ -98,5 +98,23 @@ namespace Kiwi.Client.Tests
 
             Assert.Equal(expected, Runs("zpetne spusteni"));
         }
+
+        [Fact]
+        public void CompleteSettingsTask_RunsThroughCompleteSettingsJobAndKeepsItsCount()
+        {
+            var configLocation = SettingsManager.Instance.Settings.Basic.ConfigLocation.LocalPath;
+            Directory.CreateDirectory(Path.GetDirectoryName(configLocation));
+            File.WriteAllText(configLocation, "<Settings><Info Source=\"test\" Version=\"1\"/><Tasks>"
+                + "<Task Type=\"Task.ScreenStandby\" Id=\"" + _id + "\" OutdatedRun=\"OnlyLast\"><Run Interval=\"00:00:01\" RepeatCount=\"2\" Duration=\"00:00:30\"/></Task>"
+                + "</Tasks></Settings>");
+            var job = new CompleteSettingsJob(new GeneralCompleteSettingsJob());
+            job.Startup();
+
+            Assert.True(job.Process(SettingsManager.Instance.Settings.Basic));
+
+            Assert.True(TestSupport.WaitFor(() => Runs("prepnul bych obrazovky do standby (duration=00:00:30") == 2));
+            Assert.True(TestSupport.WaitFor(() => File.Exists(RunsFile) && File.ReadAllText(RunsFile).Contains("<RunsCount>2<")));
+            job.Shutdown();
+        }
     }
 }

@@ -5,7 +5,8 @@ namespace Kiwi.Client.Modules.ClientInterface
 {
     /// <summary>
     /// Gives the visual controller the display of a named media module, through the handler that
-    /// the client sets.
+    /// the client sets. The display is a UIElement, typed object so that the code setting the
+    /// handler also runs where WPF is missing (Mono).
     /// </summary>
     public class BrushCreator
     {
@@ -17,7 +18,7 @@ namespace Kiwi.Client.Modules.ClientInterface
             get { lock (INSTANCE_LOCK) { return _instance ?? (_instance = new BrushCreator()); } }
         }
 
-        public Func<string, Size, UIElement> NamedMediaModuleDisplayRequestHandler { get; set; }
+        public Func<string, Size, object> NamedMediaModuleDisplayRequestHandler { get; set; }
 
         private BrushCreator()
         {
