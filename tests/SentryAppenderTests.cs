@@ -44,7 +44,7 @@ namespace Kiwi.Client.Tests
                 var sent = await received;
                 Assert.Contains("disk is full", sent);
                 Assert.Contains("\"software_id\":\"kiosk-7\"", sent);
-                Assert.Contains(Environment.MachineName, sent);
+                Assert.Contains("\"OsVersion\"", sent);
                 Assert.Contains("no space", sent);
                 appender.Close();
             }
