@@ -97,7 +97,7 @@ namespace Kiwi.Client.Modern.Model.StartupJobs
                     return false;
                 else
                 {
-                    TimeSpan delta = DateTime.Now - serverTimeUtc.Value;
+                    TimeSpan delta = DateTime.UtcNow - serverTimeUtc.Value;
 
                     if (delta.Duration() < NIST_TOLERANCE)
                     {
@@ -115,7 +115,7 @@ namespace Kiwi.Client.Modern.Model.StartupJobs
                         return false;
                     }
 
-                    logger?.LogClientMsg(this, Type.Std, $"Korekce provedena. Rozdil lokalnich a internetovych hodin je {DateTime.Now - serverTimeUtc}.");
+                    logger?.LogClientMsg(this, Type.Std, $"Korekce provedena. Rozdil lokalnich a internetovych hodin je {DateTime.UtcNow - serverTimeUtc}.");
 
                     return true;
                 }

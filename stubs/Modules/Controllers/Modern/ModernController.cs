@@ -24,7 +24,7 @@ namespace Kiwi.Client.Modules.Controllers.Modern
         internal const string TYPE = "ModernController";
         internal const string VERSION = "1.0.0";
 
-        private Window _mainWindow;
+        private object _mainWindow;
 
         public ModernController()
             : base(TYPE, VERSION)
@@ -33,7 +33,7 @@ namespace Kiwi.Client.Modules.Controllers.Modern
 
         public double GlobalVolume { get; set; } = 1.0;
 
-        public Window MainWindow => _mainWindow;
+        public Window MainWindow => (Window)_mainWindow;
 
         public Task StartAsync()
         {
@@ -59,7 +59,7 @@ namespace Kiwi.Client.Modules.Controllers.Modern
 
         protected override void OnUnload()
         {
-            var window = _mainWindow;
+            var window = (Window)_mainWindow;
             _mainWindow = null;
             window?.Dispatcher.Invoke(window.Close);
         }
@@ -68,7 +68,7 @@ namespace Kiwi.Client.Modules.Controllers.Modern
         {
             if (_mainWindow == null)
                 _mainWindow = new Window { Title = ModuleId ?? ModuleType };
-            _mainWindow.Show();
+            ((Window)_mainWindow).Show();
         }
     }
 }
