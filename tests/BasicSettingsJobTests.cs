@@ -14,18 +14,21 @@ using Xunit;
 namespace Kiwi.Client.Tests
 {
     /// <summary>
-    /// A child job that keeps the basic settings it is given.
+    /// A child job that keeps the settings it is given.
     /// </summary>
-    internal class RecordingBasicJob : IBasicSettingsSensitiveStartupJob
+    internal class RecordingJob : IBasicSettingsSensitiveStartupJob, ICompleteSettingsSensitiveStartupJob
     {
-        public readonly List<SettingsBasic> Received = new List<SettingsBasic>();
+        private readonly List<object> _received = new List<object>();
+        public List<object> Received { get { lock (_received) return _received.ToList(); } }
         public bool Startup() => true;
         public void Shutdown() { }
+        public bool Process(SettingsBasic settings) => Add(settings);
+        public bool Process(SettingsComplete settings) => Add(settings);
 
-        public bool Process(SettingsBasic settings)
+        private bool Add(object settings)
         {
-            lock (Received)
-                Received.Add(settings);
+            lock (_received)
+                _received.Add(settings);
             return true;
         }
     }
@@ -47,7 +50,7 @@ namespace Kiwi.Client.Tests
         public void NoFile_WritesDefaultAndItsSettingsReachEveryChild()
         {
             var loggerJob = new LoggerLiteJob();
-            var recorder = new RecordingBasicJob();
+            var recorder = new RecordingJob();
             var job = new BasicSettingsJob(loggerJob, recorder);
             try
             {
@@ -61,7 +64,7 @@ namespace Kiwi.Client.Tests
             }
 
             Assert.Equal(SettingsManager.CreateDefaultBasicSettingsString(), File.ReadAllText(_settingsPath));
-            var basic = recorder.Received[0];
+            var basic = (SettingsBasic)recorder.Received[0];
             Assert.Same(basic, SettingsManager.Instance.Settings.Basic);
             Assert.Equal("HighLevelCommunicator", basic.DefaultServerCommunicator.Type);
             Assert.Equal(Path.Combine(PathDirectory.DataRoot, "Server"), basic.DefaultServerCommunicator.Address.LocalPath);
@@ -78,7 +81,7 @@ namespace Kiwi.Client.Tests
             Assert.True(result.OK);
             Assert.False(SettingsManager.Instance.UpdateBasicSettings("<broken", _settingsPath, parameters).OK);
 
-            var recorder = new RecordingBasicJob();
+            var recorder = new RecordingJob();
             var job = new BasicSettingsJob(recorder);
             try
             {
@@ -90,7 +93,7 @@ namespace Kiwi.Client.Tests
                 job.Shutdown();
             }
 
-            Assert.Equal("kiosk-7", recorder.Received[0].SoftwareID);
+            Assert.Equal("kiosk-7", ((SettingsBasic)recorder.Received[0]).SoftwareID);
             Assert.Equal("kiosk-7", GlobalSettings.Instance.SoftwareId);
             Assert.Equal("COM3", GlobalSettings.Instance.BarcodePortName);
             Assert.Equal(5, GlobalSettings.Instance.DeleteOldContentInMonths);
@@ -100,7 +103,7 @@ namespace Kiwi.Client.Tests
         public void BrokenFile_IsMovedToFailAndReplacedByDefault()
         {
             File.WriteAllText(_settingsPath, "<ClientSettings><LogDir>");
-            var recorder = new RecordingBasicJob();
+            var recorder = new RecordingJob();
             var job = new BasicSettingsJob(recorder);
             try
             {

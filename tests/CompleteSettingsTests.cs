@@ -7,30 +7,11 @@ using Kiwi.Client.Client;
 using Kiwi.Client.Client.Modules;
 using Kiwi.Client.Configuration.Confman;
 using Kiwi.Client.Configuration.Types.Settings;
-using Kiwi.Client.Modern.Model.Interfaces;
 using Kiwi.Client.Modern.Model.StartupJobs;
 using Xunit;
 
 namespace Kiwi.Client.Tests
 {
-    /// <summary>
-    /// A child job that keeps the complete settings it is given.
-    /// </summary>
-    internal class RecordingCompleteJob : ICompleteSettingsSensitiveStartupJob
-    {
-        private readonly List<SettingsComplete> _received = new List<SettingsComplete>();
-        public List<SettingsComplete> Received { get { lock (_received) return _received.ToList(); } }
-        public bool Startup() => true;
-        public void Shutdown() { }
-
-        public bool Process(SettingsComplete settings)
-        {
-            lock (_received)
-                _received.Add(settings);
-            return true;
-        }
-    }
-
     public class CompleteSettingsTests
     {
         private static string Settings(string version) => $"<Settings><Info Created=\"2024-05-01 10:00\" Source=\"server\" Version=\"{version}\"/>"
@@ -51,19 +32,19 @@ namespace Kiwi.Client.Tests
             var serverSettings = Path.Combine(_dir, "Server", "settings.xml");
             Directory.CreateDirectory(Path.GetDirectoryName(serverSettings));
             File.WriteAllText(serverSettings, Settings("7"));
-            var recorder = new RecordingCompleteJob();
+            var recorder = new RecordingJob();
             var job = new BasicSettingsJob(new GeneralBasicSettingsProcessorJob(), new CompleteSettingsJob(recorder));
             try
             {
                 Assert.True(job.Startup());
                 var configLocation = SettingsManager.Instance.Settings.Basic.ConfigLocation.LocalPath;
                 Assert.True(TestSupport.WaitFor(() => recorder.Received.Count == 1 && File.Exists(configLocation), 20));
-                Assert.Equal("7", recorder.Received[0].Info.Version);
+                Assert.Equal("7", ((SettingsComplete)recorder.Received[0]).Info.Version);
                 Assert.Equal(Settings("7"), File.ReadAllText(configLocation));
 
                 File.WriteAllText(serverSettings, Settings("8"));
                 Assert.True(TestSupport.WaitFor(() => recorder.Received.Count == 2 && File.ReadAllText(configLocation) == Settings("8"), 20));
-                Assert.Equal("8", recorder.Received[1].Info.Version);
+                Assert.Equal("8", ((SettingsComplete)recorder.Received[1]).Info.Version);
             }
             finally
             {
@@ -81,7 +62,7 @@ namespace Kiwi.Client.Tests
             File.WriteAllText(basic.ConfigLocation.LocalPath, configText);
             File.WriteAllText(basic.DefaultConfigLocation.LocalPath, defaultText);
             var published = new List<SettingsComplete>();
-            var recorder = new RecordingCompleteJob();
+            var recorder = new RecordingJob();
             var job = new CompleteSettingsJob(recorder);
             using (SettingsManager.Instance.SettingsCompleteChangedObs().Subscribe(published.Add))
             {
@@ -96,7 +77,7 @@ namespace Kiwi.Client.Tests
                     job.Shutdown();
                 }
             }
-            return recorder.Received;
+            return recorder.Received.Cast<SettingsComplete>().ToList();
         }
 
         [Fact]

@@ -5,8 +5,8 @@ using System.Net.Sockets;
 using System.Threading.Tasks;
 using Kiwi.Client.Client;
 using Kiwi.Client.Common;
-using Kiwi.Client.Common.Interfaces;
 using Kiwi.Client.Common.Shared.TimeServices;
+using Kiwi.Client.Loggers;
 using Xunit;
 
 namespace Kiwi.Client.Tests
@@ -14,10 +14,8 @@ namespace Kiwi.Client.Tests
     public class TimeCheckTests
     {
         private readonly MemoryLogDevice _log = TestSupport.UseMemoryLogger();
+        private readonly Logger _logger = (Logger)LoggerManager.Instance.Logger;
 
-        /// <summary>
-        /// Points the time-server setting of client_settings.xml at the given host:port.
-        /// </summary>
         private static void UseTimeServer(string server)
         {
             var install = TestSupport.NewTempDir();
@@ -51,7 +49,7 @@ namespace Kiwi.Client.Tests
                 });
                 UseTimeServer("127.0.0.1:" + ((IPEndPoint)server.Client.LocalEndPoint).Port);
 
-                var fetched = SimpleTimeServices.Network.TryFetchTime((INiceLogger)LoggerManager.Instance.Logger);
+                var fetched = SimpleTimeServices.Network.TryFetchTime(_logger);
 
                 Assert.Equal(0x1B, await answered);
                 Assert.NotNull(fetched);
@@ -62,7 +60,7 @@ namespace Kiwi.Client.Tests
             using (var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
                 freePort = ((IPEndPoint)probe.Client.LocalEndPoint).Port;
             UseTimeServer("127.0.0.1:" + freePort);
-            Assert.Null(SimpleTimeServices.Network.TryFetchTime((INiceLogger)LoggerManager.Instance.Logger));
+            Assert.Null(SimpleTimeServices.Network.TryFetchTime(_logger));
             Assert.True(_log.Contains("Nepodarilo se nacist cas z casoveho serveru 127.0.0.1:" + freePort));
             UseTimeServer("pool.ntp.org");
         }
