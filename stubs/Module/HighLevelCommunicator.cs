@@ -1,7 +1,8 @@
 // Stand-in for the built-in server communicator module HighLevelCommunicator, and through it for
 // the server, which are not part of this repository. It serves a folder of this machine, named by
 // the settings' Address (a file Uri of the folder):
-//   settings.xml  the complete settings: they answer RequestSettingsAsync, and each change of the
+//   settings.xml  the complete settings: they answer RequestSettingsAsync (and are also published
+//                 on SettingsReceived, as the client relies on), and each change of the
 //                 file after ConnectAsync publishes its new text on SettingsReceived;
 //   commands/     command files *.xml, <Command Name="restart"><Param Name="arg0" Value="..."/>
 //                 </Command>: each publishes a ClientCommand on CommandReceived and is deleted;
