@@ -44,7 +44,7 @@ namespace Kiwi.Client.Client
 
 			try
 			{
-				if (IsDiskFreeSpaceUnderPercent(path.Path.Substring(0, 1) + ":\\", percentFree, cancellationToken)) // Only local paths aka e.g. c:/
+				if (IsDiskFreeSpaceUnderPercent(Path.GetPathRoot(path.Path), percentFree, cancellationToken)) // Only local paths aka e.g. c:/ (or / under Mono)
 				{
 					DeleteOlderThan(path, monthsUntilOld, Strategy.LastAccessTime, cancellationToken);
 				}

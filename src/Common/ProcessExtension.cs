@@ -1,5 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Management;
 using Kiwi.Client.Common.Interfaces;
 
 namespace Kiwi.Client.Common
@@ -15,11 +19,65 @@ namespace Kiwi.Client.Common
         }
 
         /// <summary>
-        /// Kills every process that this one started.
+        /// Kills every process that this one started (and the processes those started).
         /// </summary>
         public static void KillChildren(this Process process, INiceLogger logger)
         {
-            throw new NotImplementedException("Issue 11: start-up upkeep");
+            foreach (var childId in GetChildIds(process.Id))
+            {
+                try
+                {
+                    using (var child = Process.GetProcessById(childId))
+                    {
+                        child.KillChildren(logger);
+                        logger?.Info(typeof(ProcessExtension), $"Ukoncuji podproces {child.Id} ({child.ProcessName}).");
+                        child.Kill();
+                    }
+                }
+                catch (Exception e)
+                {
+                    logger?.Warning(typeof(ProcessExtension), e, $"Podproces {childId} se nepodarilo ukoncit.");
+                }
+            }
+        }
+
+        private static List<int> GetChildIds(int parentId)
+        {
+            return Environment.OSVersion.Platform == PlatformID.Win32NT ? GetChildIdsWmi(parentId) : GetChildIdsProc(parentId);
+        }
+
+        private static List<int> GetChildIdsWmi(int parentId)
+        {
+            using (var searcher = new ManagementObjectSearcher("SELECT ProcessId FROM Win32_Process WHERE ParentProcessId=" + parentId))
+            using (var results = searcher.Get())
+            {
+                return results.Cast<ManagementObject>().Select(mo => (int)(uint)mo["ProcessId"]).ToList();
+            }
+        }
+
+        /// <summary>
+        /// Linux (Mono): the parent of each process is the 4th field of /proc/PID/stat, after the name in parentheses.
+        /// </summary>
+        private static List<int> GetChildIdsProc(int parentId)
+        {
+            var children = new List<int>();
+            foreach (var dir in Directory.GetDirectories("/proc"))
+            {
+                if (!int.TryParse(Path.GetFileName(dir), out var pid))
+                    continue;
+                try
+                {
+                    var stat = File.ReadAllText(Path.Combine(dir, "stat"));
+                    var fields = stat.Substring(stat.LastIndexOf(')') + 2).Split(' ');
+                    if (int.Parse(fields[1]) == parentId)
+                        children.Add(pid);
+                }
+                catch (Exception)
+                {
+                    // proces mezitim skoncil
+                }
+            }
+            return children;
         }
     }
 }
