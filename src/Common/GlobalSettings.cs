@@ -32,6 +32,7 @@ namespace Kiwi.Client.Common
         public int DeleteOldContentInPercent { get; private set; } = 10;
         public int DeleteOldContentInMonths { get; private set; } = 3;
         public bool CheckDependeciesOnFirstRun { get; private set; } = true;
+        public string AnalyticsServerUrl { get; private set; } = "https://api.mixpanel.com";
 
         private GlobalSettings()
         {
@@ -70,6 +71,7 @@ namespace Kiwi.Client.Common
             DeleteOldContentInPercent = Read(global, "DeleteOldContentInPercent", DeleteOldContentInPercent);
             DeleteOldContentInMonths = Read(global, "DeleteOldContentInMonths", DeleteOldContentInMonths);
             CheckDependeciesOnFirstRun = Read(global, "CheckDependeciesOnFirstRun", CheckDependeciesOnFirstRun);
+            AnalyticsServerUrl = (string)global?.Element("AnalyticsServerUrl") ?? AnalyticsServerUrl;
         }
 
         private static bool Read(XElement parent, string name, bool fallback)

@@ -1,3 +1,7 @@
+using System;
+using System.IO.Ports;
+using System.Threading;
+using Kiwi.Client.Configuration.Types.Log;
 using Kiwi.Client.Modules.Interfaces.Base.Interfaces;
 
 namespace Kiwi.Client.Barcode.Reader
@@ -19,6 +23,8 @@ namespace Kiwi.Client.Barcode.Reader
             public string NewLine { get; set; }
         }
 
+        private const int READ_TIMEOUT_MS = 1000;
+
         private static readonly object INSTANCE_LOCK = new object();
         private static SerialBarcodeProvider _instance;
 
@@ -29,8 +35,26 @@ namespace Kiwi.Client.Barcode.Reader
 
         public ILogger Logger { get; set; }
 
-        // Issue 13: opening the port on new settings.
-        public Configuration Settings { get; set; }
+        private readonly object _portLock = new object();
+        private Configuration _settings;
+        private SerialPort _port;
+
+        /// <summary>
+        /// New settings close the open port and open the port they name, if any.
+        /// </summary>
+        public Configuration Settings
+        {
+            get { return _settings; }
+            set
+            {
+                lock (_portLock)
+                {
+                    _settings = value;
+                    ClosePort();
+                    OpenPort();
+                }
+            }
+        }
 
         private SerialBarcodeProvider()
         {
@@ -38,6 +62,82 @@ namespace Kiwi.Client.Barcode.Reader
 
         public void Unload()
         {
+            lock (_portLock)
+            {
+                ClosePort();
+            }
+        }
+
+        private void OpenPort()
+        {
+            if (string.IsNullOrEmpty(_settings?.PortName))
+            {
+                return;
+            }
+
+            SerialPort port = null;
+            try
+            {
+                port = new SerialPort(_settings.PortName, _settings.BaudRate) { NewLine = _settings.NewLine, ReadTimeout = READ_TIMEOUT_MS };
+                port.Open();
+            }
+            catch (Exception e)
+            {
+                port?.Dispose();
+                Logger?.LogClientMsg(this, LogCriteria.Type.Error, e, $"Seriovy port '{_settings.PortName}' ctecky carovych kodu nelze otevrit.");
+                return;
+            }
+
+            _port = port;
+            Logger?.LogClientMsg(this, LogCriteria.Type.Info, $"Ctecka carovych kodu na portu '{_settings.PortName}' otevrena.");
+            new Thread(() => ReadCodes(port)) { IsBackground = true, Name = "SerialBarcodeProvider" }.Start();
+        }
+
+        private void ReadCodes(SerialPort port)
+        {
+            while (port.IsOpen)
+            {
+                try
+                {
+                    var code = port.ReadLine();
+                    if (code.Length > 0)
+                    {
+                        Logger?.LogClientMsg(this, LogCriteria.Type.Info, $"Nacten carovy kod '{code}'.");
+                    }
+                }
+                catch (TimeoutException)
+                {
+                    // zadny kod, cteme dal
+                }
+                catch (Exception e)
+                {
+                    if (port.IsOpen)
+                    {
+                        Logger?.LogClientMsg(this, LogCriteria.Type.Error, e, $"Cteni z portu '{port.PortName}' selhalo.");
+                    }
+                    return;
+                }
+            }
+        }
+
+        private void ClosePort()
+        {
+            if (_port == null)
+            {
+                return;
+            }
+
+            try
+            {
+                _port.Close();
+                Logger?.LogClientMsg(this, LogCriteria.Type.Info, $"Ctecka carovych kodu na portu '{_port.PortName}' zavrena.");
+            }
+            catch (Exception e)
+            {
+                Logger?.LogClientMsg(this, LogCriteria.Type.Error, e, $"Port '{_port.PortName}' nelze zavrit.");
+            }
+
+            _port = null;
         }
     }
 }

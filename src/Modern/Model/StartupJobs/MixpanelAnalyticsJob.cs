@@ -24,6 +24,7 @@ namespace Kiwi.Client.Modern.Model.StartupJobs
 	{
 		private MixpanelAnalytics.MixpanelAnalytics _analytics;
 		private IDisposable _completeChangedDisp;
+		private IDisposable _analyticsLogDisp;
 
 		public bool Startup()
 		{
@@ -40,6 +41,7 @@ namespace Kiwi.Client.Modern.Model.StartupJobs
 			{
 				_completeChangedDisp.Dispose();
 			}
+			_analyticsLogDisp?.Dispose();
 			if (_analytics != null)
 			{
 				_analytics.Stop();
@@ -55,9 +57,9 @@ namespace Kiwi.Client.Modern.Model.StartupJobs
 				case 3600:
 					return "0 0/60 * * * ?";
 				case 43200:
-					return "0 0/720 * * * ?";
+					return "0 0 0/12 * * ?";
 				case 86400:
-					return "0 0/1440 * * * ?";
+					return "0 0 0 * * ?";
 			}
 			throw new ArgumentException("Unsupported period for Cron.");
 		}
@@ -91,7 +93,8 @@ namespace Kiwi.Client.Modern.Model.StartupJobs
 
 				_analytics.Start();
 
-				EventBus.Instance.SubscribeToEvent<AnalyticsLogEvent>(SubscribingModules.All, OnMixpanelAnalyticsLogEvent);
+				_analyticsLogDisp?.Dispose();
+				_analyticsLogDisp = EventBus.Instance.SubscribeToEvent<AnalyticsLogEvent>(SubscribingModules.All, OnMixpanelAnalyticsLogEvent);
 			}
 			catch (Exception ex)
 			{
