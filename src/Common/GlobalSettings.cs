@@ -33,6 +33,7 @@ namespace Kiwi.Client.Common
         public int DeleteOldContentInMonths { get; private set; } = 3;
         public bool CheckDependeciesOnFirstRun { get; private set; } = true;
         public string TimeServer { get; private set; } = "pool.ntp.org";
+        public string AnalyticsServerUrl { get; private set; } = "https://api.mixpanel.com";
 
         private GlobalSettings()
         {
@@ -72,6 +73,7 @@ namespace Kiwi.Client.Common
             DeleteOldContentInMonths = Read(global, "DeleteOldContentInMonths", DeleteOldContentInMonths);
             CheckDependeciesOnFirstRun = Read(global, "CheckDependeciesOnFirstRun", CheckDependeciesOnFirstRun);
             TimeServer = (string)global?.Element("TimeServer") ?? TimeServer;
+            AnalyticsServerUrl = (string)global?.Element("AnalyticsServerUrl") ?? AnalyticsServerUrl;
         }
 
         private static bool Read(XElement parent, string name, bool fallback)
