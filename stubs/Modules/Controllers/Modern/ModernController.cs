@@ -5,6 +5,8 @@
 // MEF finds this module through ModernControllerExport, not through this class: under Mono, which
 // has no PresentationFramework, reflecting on a class that implements IClientControllerModule
 // (MainWindow is a Window) fails, and MEF's failure would drop every module of the assembly.
+// The window is kept in a field of type object: under Mono a field of a WPF type fails the class
+// as soon as it is named (typeof in ModuleManager), and with it the assembly's types for MEF.
 using System;
 using System.ComponentModel.Composition;
 using System.Threading.Tasks;
@@ -24,7 +26,7 @@ namespace Kiwi.Client.Modules.Controllers.Modern
         internal const string TYPE = "ModernController";
         internal const string VERSION = "1.0.0";
 
-        private Window _mainWindow;
+        private object _mainWindow;
 
         public ModernController()
             : base(TYPE, VERSION)
@@ -33,7 +35,7 @@ namespace Kiwi.Client.Modules.Controllers.Modern
 
         public double GlobalVolume { get; set; } = 1.0;
 
-        public Window MainWindow => _mainWindow;
+        public Window MainWindow => (Window)_mainWindow;
 
         public Task StartAsync()
         {
@@ -59,7 +61,7 @@ namespace Kiwi.Client.Modules.Controllers.Modern
 
         protected override void OnUnload()
         {
-            var window = _mainWindow;
+            var window = (Window)_mainWindow;
             _mainWindow = null;
             window?.Dispatcher.Invoke(window.Close);
         }
@@ -68,7 +70,7 @@ namespace Kiwi.Client.Modules.Controllers.Modern
         {
             if (_mainWindow == null)
                 _mainWindow = new Window { Title = ModuleId ?? ModuleType };
-            _mainWindow.Show();
+            ((Window)_mainWindow).Show();
         }
     }
 }
