@@ -73,7 +73,14 @@ namespace Kiwi.Client.Modern.Model.StartupJobs
 			ModuleManager.Instance.RequiredModulesAdd(completeSett);
 			UpdaterManager.Instance.CheckForUpdates();
 
-			BrushCreator.Instance.NamedMediaModuleDisplayRequestHandler = (moduleName, contentSize) => NamedMediaModuleDisplayRequestHandler(completeSett, moduleName, contentSize);
+			try
+			{
+				SetNamedMediaModuleDisplayRequestHandler(completeSett);
+			}
+			catch (Exception ex) // bez WPF (Mono) handler nelze vytvorit
+			{
+				LoggerManager.Instance.Logger.LogClientMsg(this, LogCriteria.Type.Warning, ex, "Nelze nastavit zobrazeni media modulu.");
+			}
 
 			SolveSubtitles(completeSett);
 
@@ -142,6 +149,11 @@ namespace Kiwi.Client.Modern.Model.StartupJobs
 
 		}
 
+
+		private static void SetNamedMediaModuleDisplayRequestHandler(SettingsComplete completeSett)
+		{
+			BrushCreator.Instance.NamedMediaModuleDisplayRequestHandler = (moduleName, contentSize) => NamedMediaModuleDisplayRequestHandler(completeSett, moduleName, contentSize);
+		}
 
 		private static UIElement NamedMediaModuleDisplayRequestHandler(SettingsComplete completeSett, string moduleName, Size contentSize)
 		{
