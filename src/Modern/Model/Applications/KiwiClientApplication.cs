@@ -66,6 +66,9 @@ namespace Kiwi.Client.Modern.Model.Applications
                     new MixpanelAnalyticsJob(),
                     new HardwareReportJob(),
                     new OldFilesCleanUpJob());
+
+            // klient konci jen pres Shutdown(kod), ne zavrenim posledniho okna
+            ShutdownMode = ShutdownMode.OnExplicitShutdown;
         }
 
         protected override void OnStartup(StartupEventArgs e)
