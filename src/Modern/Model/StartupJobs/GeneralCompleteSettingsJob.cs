@@ -75,14 +75,7 @@ namespace Kiwi.Client.Modern.Model.StartupJobs
 			ModuleManager.Instance.RequiredModulesAdd(completeSett);
 			UpdaterManager.Instance.CheckForUpdates();
 
-			try
-			{
-				SetNamedMediaModuleDisplayRequestHandler(completeSett);
-			}
-			catch (FileNotFoundException ex) // no WPF (Mono): no media module displays
-			{
-				LoggerManager.Instance.Logger.LogClientMsg(this, LogCriteria.Type.Warning, ex);
-			}
+			BrushCreator.Instance.NamedMediaModuleDisplayRequestHandler = (moduleName, contentSize) => NamedMediaModuleDisplayRequestHandler(completeSett, moduleName, contentSize);
 
 			SolveSubtitles(completeSett);
 
@@ -158,11 +151,6 @@ namespace Kiwi.Client.Modern.Model.StartupJobs
 
 		}
 
-
-		private static void SetNamedMediaModuleDisplayRequestHandler(SettingsComplete completeSett)
-		{
-			BrushCreator.Instance.NamedMediaModuleDisplayRequestHandler = (moduleName, contentSize) => NamedMediaModuleDisplayRequestHandler(completeSett, moduleName, contentSize);
-		}
 
 		private static UIElement NamedMediaModuleDisplayRequestHandler(SettingsComplete completeSett, string moduleName, Size contentSize)
 		{

@@ -1,0 +1,198 @@
+#pragma warning disable xUnit1031 // the program's own tasks are waited on, as it does
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Kiwi.Client.Client;
+using Kiwi.Client.Configuration.Confman;
+using Kiwi.Client.Configuration.Types;
+using Kiwi.Client.Configuration.Types.Settings;
+using Kiwi.Client.Modern.Model.StartupJobs;
+using Kiwi.Client.Modules.Events;
+using Kiwi.Client.Modules.Events.Events;
+using Kiwi.Client.Modules.Interfaces.Communicators.Types;
+using Xunit;
+
+namespace Kiwi.Client.Tests
+{
+    /// <summary>
+    /// Serves files from memory over http on 127.0.0.1, counting requests; with a gate, each
+    /// request waits until the test releases it.
+    /// </summary>
+    internal sealed class LocalHttp : IDisposable
+    {
+        private readonly HttpListener _listener = new HttpListener();
+        public readonly Dictionary<string, byte[]> Files = new Dictionary<string, byte[]>();
+        public SemaphoreSlim Gate;
+        public int Hits;
+        public string Root { get; }
+
+        public LocalHttp()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            Root = "http://127.0.0.1:" + port + "/";
+            _listener.Prefixes.Add(Root);
+            _listener.Start();
+            new Thread(Serve) { IsBackground = true }.Start();
+        }
+
+        private void Serve()
+        {
+            while (_listener.IsListening)
+            {
+                HttpListenerContext ctx;
+                try { ctx = _listener.GetContext(); } catch { return; }
+                Interlocked.Increment(ref Hits);
+                Gate?.Wait(TimeSpan.FromSeconds(30));
+                byte[] data;
+                lock (Files)
+                    Files.TryGetValue(ctx.Request.Url.AbsolutePath.TrimStart('/'), out data);
+                ctx.Response.StatusCode = data == null ? 404 : 200;
+                if (data != null)
+                    ctx.Response.OutputStream.Write(data, 0, data.Length);
+                ctx.Response.Close();
+            }
+        }
+
+        public void Dispose() => _listener.Close();
+    }
+
+    public class UpdaterTests
+    {
+        /// <summary>
+        /// A client under a fresh data root, with the default basic settings and their stand-in
+        /// server communicator (folder Server) set up as the program does.
+        /// </summary>
+        internal static MemoryLogDevice StartClient()
+        {
+            var log = TestSupport.UseMemoryLogger();
+            PathDirectory.DataRoot = TestSupport.NewTempDir();
+            SettingsManager.Instance.InstallDirPath = PathDirectory.DataRoot;
+            SettingsManager.Instance.LoadBasicSettings(SettingsManager.CreateDefaultBasicSettingsString()).Wait();
+            Directory.CreateDirectory(ModulesDir);
+            Directory.CreateDirectory(ServerModulesDir);
+            new GeneralBasicSettingsProcessorJob().Process(SettingsManager.Instance.Settings.Basic);
+            UpdaterManager.Instance.AllowUpdating = true;
+            return log;
+        }
+
+        private static string ModulesDir => SettingsManager.Instance.Settings.Basic.DynamicModulesDirectoryPath.LocalPath;
+        private static string ServerModulesDir => Path.Combine(PathDirectory.DataRoot, "Server", "modules");
+
+        /// <summary>
+        /// Loads complete settings from the ConfigLocation file through CompleteSettingsJob with
+        /// GeneralCompleteSettingsJob, as the program does.
+        /// </summary>
+        internal static CompleteSettingsJob LoadCompleteSettings(string innerXml, CompleteSettingsJob job = null)
+        {
+            var basic = SettingsManager.Instance.Settings.Basic;
+            Directory.CreateDirectory(Path.GetDirectoryName(basic.ConfigLocation.LocalPath));
+            File.WriteAllText(basic.ConfigLocation.LocalPath, "<Settings><Info Source=\"test\" Version=\"1\"/>" + innerXml + "</Settings>");
+            if (job == null)
+            {
+                job = new CompleteSettingsJob(new GeneralCompleteSettingsJob());
+                Assert.True(job.Startup());
+            }
+            Assert.True(job.Process(basic));
+            return job;
+        }
+
+        [Fact]
+        public void UpdaterFiring_MovesNewerServerModuleIntoModulesFolderAndLogsResult()
+        {
+            var log = StartClient();
+            File.WriteAllText(Path.Combine(ServerModulesDir, "HighLevelCommunicator_2.0.0.dll"), "new module");
+
+            var job = LoadCompleteSettings("<Updaters><Updater Id=\"U1\" Interval=\"00:00:01\" RepeatCount=\"3\"/></Updaters>");
+            try
+            {
+                var moved = Path.Combine(ModulesDir, "HighLevelCommunicator_2.0.0.dll");
+                Assert.True(TestSupport.WaitFor(() => log.Contains("HighLevelCommunicator (NewVersion): OK"), 20));
+                Assert.Equal("new module", File.ReadAllText(moved));
+            }
+            finally
+            {
+                job.Shutdown();
+            }
+        }
+
+        [Fact]
+        public void CheckForModuleUpdates_OffersNoneWhenAvailableVersionMatches()
+        {
+            StartClient();
+            File.WriteAllText(Path.Combine(ServerModulesDir, "Reports_1.2.0.dll"), "x");
+            var required = new List<string> { "Reports" };
+
+            var same = DownloadManager.Instance.CheckForModuleUpdates(required, new Dictionary<string, List<string>> { { "Reports", new List<string> { "1.2.0" } } }).Result;
+            var older = DownloadManager.Instance.CheckForModuleUpdates(required, new Dictionary<string, List<string>> { { "Reports", new List<string> { "1.1.0" } } }).Result;
+
+            Assert.Empty(same);
+            Assert.Equal(UpdateState.NewVersion, Assert.Single(older).UpdateState);
+        }
+
+        [Fact]
+        public void DownloadUpdate_RefusedWhileOneRunsAndAfterFinishAllUpdates_WhichWaitsForTheRunningOne()
+        {
+            StartClient();
+            File.WriteAllText(Path.Combine(ServerModulesDir, "Reports_1.0.0.dll"), "reports");
+            using (var http = new LocalHttp { Gate = new SemaphoreSlim(0) })
+            {
+                http.Files["Slow_1.0.0.dll"] = new byte[] { 1, 2, 3 };
+                var slow = new ModuleUpdateDefinition("Slow", "1.0.0", null, new Uri(http.Root + "Slow_1.0.0.dll"), UpdateState.NewModule);
+                try
+                {
+                    var first = UpdaterManager.Instance.DownloadUpdate(slow);
+                    Assert.True(TestSupport.WaitFor(() => http.Hits == 1));
+                    Assert.False(UpdaterManager.Instance.DownloadUpdate(slow).Result);
+                    http.Gate.Release();
+                    Assert.True(first.Result);
+
+                    Assert.True(UpdaterManager.Instance.DownloadUpdate("Reports").Result);
+                    Assert.Equal("reports", File.ReadAllText(Path.Combine(ModulesDir, "Reports_1.0.0.dll")));
+
+                    var running = UpdaterManager.Instance.DownloadUpdate(slow);
+                    Assert.True(TestSupport.WaitFor(() => http.Hits == 2));
+                    var finish = UpdaterManager.Instance.FinishAllUpdates();
+                    Assert.False(finish.Wait(500));
+                    http.Gate.Release();
+                    Assert.True(finish.Wait(10000));
+                    Assert.True(running.Result);
+                    Assert.False(UpdaterManager.Instance.DownloadUpdate(slow).Result);
+                    Assert.Equal(2, http.Hits);
+                }
+                finally
+                {
+                    http.Gate.Release(5);
+                    UpdaterManager.Instance.AllowUpdating = true;
+                }
+            }
+        }
+
+        [Fact]
+        public void ClickOnceTimingAndUpdateCommand_AnsweredWithErrorWhileCheckingForUpdates()
+        {
+            StartClient();
+            var results = new List<UpdateResult>();
+            var job = new ClickOnceUpdaterJob();
+            using (EventBus.Instance.SubscribeToEvent<UpdatePlatformResponseEvent>(SubscribingModules.All, e => { lock (results) results.Add(e.Result); }))
+            {
+                Assert.True(job.Startup());
+                var basic = SettingsManager.Instance.Settings.Basic;
+                basic.ClickOnceUpdater = new UpdaterClickOnceSettings { Timing = new RepeatDefinition(null, null, TimeSpan.FromSeconds(1), 1) };
+                Assert.True(job.Process(basic));
+                Assert.True(TestSupport.WaitFor(() => { lock (results) return results.Count == 1; }));
+
+                EventBus.Instance.SendEvent("test", "test", "1.0.0", new UpdatePlatformRequestEvent());
+                Assert.True(TestSupport.WaitFor(() => { lock (results) return results.Count == 2; }));
+                job.Shutdown();
+            }
+            Assert.All(results, r => Assert.Equal(UpdateResult.ErrorWhileCheckingForUpdates, r));
+        }
+    }
+}
