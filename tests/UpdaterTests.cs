@@ -18,10 +18,7 @@ using Xunit;
 
 namespace Kiwi.Client.Tests
 {
-    /// <summary>
-    /// Serves files from memory over http on 127.0.0.1, counting requests; with a gate, each
-    /// request waits until the test releases it.
-    /// </summary>
+    /// <summary>Files over http on 127.0.0.1, counting requests; a gate holds each request.</summary>
     internal sealed class LocalHttp : IDisposable
     {
         private readonly HttpListener _listener = new HttpListener();
@@ -65,10 +62,7 @@ namespace Kiwi.Client.Tests
 
     public class UpdaterTests
     {
-        /// <summary>
-        /// A client under a fresh data root, with the default basic settings and their stand-in
-        /// server communicator (folder Server) set up as the program does.
-        /// </summary>
+        /// <summary>A client under a fresh data root, with the default basic settings.</summary>
         internal static MemoryLogDevice StartClient()
         {
             var log = TestSupport.UseMemoryLogger();
@@ -85,10 +79,7 @@ namespace Kiwi.Client.Tests
         private static string ModulesDir => SettingsManager.Instance.Settings.Basic.DynamicModulesDirectoryPath.LocalPath;
         private static string ServerModulesDir => Path.Combine(PathDirectory.DataRoot, "Server", "modules");
 
-        /// <summary>
-        /// Loads complete settings from the ConfigLocation file through CompleteSettingsJob with
-        /// GeneralCompleteSettingsJob, as the program does.
-        /// </summary>
+        /// <summary>Complete settings through CompleteSettingsJob with GeneralCompleteSettingsJob.</summary>
         internal static CompleteSettingsJob LoadCompleteSettings(string innerXml, CompleteSettingsJob job = null)
         {
             var basic = SettingsManager.Instance.Settings.Basic;
