@@ -27,7 +27,11 @@ namespace Kiwi.Client.Tests
             new ModuleProviderJob().Startup();
         }
 
-        public void Dispose() => _http.Dispose();
+        public void Dispose()
+        {
+            _http.Dispose();
+            UpdaterTests.StopClient();
+        }
 
         private static string Content(params string[] parts) => Path.Combine(new[] { (string)PathDirectory.GetFolderPath(KnownFolder.Content) }.Concat(parts).ToArray());
 

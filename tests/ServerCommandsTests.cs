@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using Kiwi.Client.Client;
 using Kiwi.Client.Configuration.Confman;
+using Kiwi.Client.Configuration.Types.Settings;
 using Kiwi.Client.Modern.Model.StartupJobs;
 using Kiwi.Client.Modules.Events;
 using Kiwi.Client.Modules.Events.Events;
@@ -161,6 +162,32 @@ namespace Kiwi.Client.Tests
             Assert.NotNull(_client.WaitForEvent<KiwiHwReportEvent>(30));
             Assert.InRange((DateTime.Now - received).TotalSeconds, 14, 25);
             job.Shutdown();
+        }
+    }
+}
+
+namespace Kiwi.Client.Tests
+{
+    public class ServerCommunicatorChangeTests
+    {
+        [Fact]
+        public void CommunicatorReplacedByCompleteSettings_DeliversItsCommands()
+        {
+            using (var client = new RunningClient())
+            {
+                var newServer = TestSupport.NewTempDir();
+                Assert.True(new GeneralCompleteSettingsJob().Process(new SettingsComplete
+                {
+                    Info = new SettingsInfo(),
+                    BasicSettings = SettingsManager.Instance.Settings.Basic,
+                    CommunicatorHighLevel = new CommunicationHighLevelSettings { Type = "HighLevelCommunicator", Id = "Other", Address = new Uri(newServer) }
+                }));
+
+                Directory.CreateDirectory(Path.Combine(newServer, "commands"));
+                File.WriteAllText(Path.Combine(newServer, "commands", "u.xml"), "<Command Name=\"update\"/>");
+
+                Assert.NotNull(client.WaitForEvent<UpdatePlatformRequestEvent>());
+            }
         }
     }
 }

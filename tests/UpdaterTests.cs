@@ -60,18 +60,30 @@ namespace Kiwi.Client.Tests
         public void Dispose() => _listener.Close();
     }
 
-    public class UpdaterTests
+    public class UpdaterTests : IDisposable
     {
+        private static GeneralBasicSettingsProcessorJob _processor;
+
+        public void Dispose() => StopClient();
+
+        internal static void StopClient()
+        {
+            _processor?.Shutdown();
+            _processor = null;
+        }
+
         /// <summary>A client under a fresh data root, with the default basic settings.</summary>
         internal static MemoryLogDevice StartClient()
         {
+            StopClient();
             var log = TestSupport.UseMemoryLogger();
             PathDirectory.DataRoot = TestSupport.NewTempDir();
             SettingsManager.Instance.InstallDirPath = PathDirectory.DataRoot;
             SettingsManager.Instance.LoadBasicSettings(SettingsManager.CreateDefaultBasicSettingsString()).Wait();
             Directory.CreateDirectory(ModulesDir);
             Directory.CreateDirectory(ServerModulesDir);
-            new GeneralBasicSettingsProcessorJob().Process(SettingsManager.Instance.Settings.Basic);
+            _processor = new GeneralBasicSettingsProcessorJob();
+            _processor.Process(SettingsManager.Instance.Settings.Basic);
             UpdaterManager.Instance.AllowUpdating = true;
             return log;
         }

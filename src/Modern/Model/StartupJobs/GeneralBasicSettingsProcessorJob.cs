@@ -6,6 +6,7 @@ using Kiwi.Client.Modern.Model.Interfaces;
 using Kiwi.Client.Modules.Events;
 using Kiwi.Client.Modules.Events.Events;
 using Kiwi.Client.Modules.Interfaces.Communicators;
+using Kiwi.Client.Modules.Interfaces.Communicators.Interfaces;
 using Kiwi.Client.Modules.Interfaces.Communicators.Types;
 using System;
 using System.IO;
@@ -24,6 +25,7 @@ namespace Kiwi.Client.Modern.Model.StartupJobs
 		
 		private IDisposable _onIncomingCommandDisp;
 		private IDisposable _onIncomingSettingsDisp;
+		private IDisposable _onCommunicatorChangedDisp;
 
 		public bool Startup()
 		{
@@ -33,6 +35,7 @@ namespace Kiwi.Client.Modern.Model.StartupJobs
 
 		public void Shutdown()
 		{
+			_onCommunicatorChangedDisp?.Dispose();
 			ModuleManager.Instance.SetServerCommunicator(null);
 			_onIncomingCommandDisp?.Dispose();
 			_onIncomingSettingsDisp?.Dispose();
@@ -69,6 +72,7 @@ namespace Kiwi.Client.Modern.Model.StartupJobs
 				                                                       , basicSett.SoftwareID
 																	   , basicSett.ClientVersion);
 
+			_onCommunicatorChangedDisp?.Dispose();
 			ModuleManager.Instance.SetServerCommunicator(newModSett);
 
 			if (ModuleManager.Instance.ServerCommunicator == null)
@@ -77,19 +81,28 @@ namespace Kiwi.Client.Modern.Model.StartupJobs
 				return false;
 			}
 			
-			DownloadManager.Instance.CommunicationModule = ModuleManager.Instance.ServerCommunicator;
-
 			ModuleManager.Instance.RequiredModulesAdd(basicSett);
+
+			HandOnServerCommunicator(ModuleManager.Instance.ServerCommunicator);
+
+			// a communicator that the complete settings set later is handed on the same way
+			_onCommunicatorChangedDisp = ModuleManager.Instance.ServerCommunicatorChangedObs().Subscribe(HandOnServerCommunicator);
+
+			return true;
+		}
+
+		private void HandOnServerCommunicator(IClientCommunicationHighLevelModule communicator)
+		{
+			DownloadManager.Instance.CommunicationModule = communicator;
+
 			UpdaterManager.Instance.CheckForUpdates();
 
 
 			_onIncomingCommandDisp?.Dispose();
-			_onIncomingCommandDisp = ModuleManager.Instance.ServerCommunicator.CommandReceived.ObserveOn(Scheduler.Default).Subscribe(OnIncomingCommand);
+			_onIncomingCommandDisp = communicator.CommandReceived.ObserveOn(Scheduler.Default).Subscribe(OnIncomingCommand);
 
 			_onIncomingSettingsDisp?.Dispose();
-			_onIncomingSettingsDisp = ModuleManager.Instance.ServerCommunicator.SettingsReceived.ObserveOn(Scheduler.Default).Subscribe(OnIncomingSettings);
-
-			return true;
+			_onIncomingSettingsDisp = communicator.SettingsReceived.ObserveOn(Scheduler.Default).Subscribe(OnIncomingSettings);
 		}
 
 
