@@ -203,6 +203,7 @@ namespace Kiwi.Client.Client.Modules
         {
             ServerCommunicator?.Disconnect();
             ServerCommunicator?.Unload();
+            ServerCommunicator = null;
 
             if (settings == null)
                 return;

@@ -4,7 +4,10 @@
 // with PlayerWindowReadyEvent. GlobalVolume is only kept. WPF does not run outside Windows.
 // MEF finds this module through ModernControllerExport, not through this class: under Mono, which
 // has no PresentationFramework, reflecting on a class that implements IClientControllerModule
-// (MainWindow is a Window) fails, and MEF's failure would drop every module of the assembly.
+// (MainWindow is a Window) fails, and MEF's failure would drop every module of the assembly. The
+// window is kept in an object field: Mono lays out a class's fields when the class is first named
+// (the program's typeof(ModernController)), and a field of a WPF type would fail the class and with
+// it every later reading of the assembly's types.
 using System;
 using System.ComponentModel.Composition;
 using System.Threading.Tasks;
@@ -24,7 +27,7 @@ namespace Kiwi.Client.Modules.Controllers.Modern
         internal const string TYPE = "ModernController";
         internal const string VERSION = "1.0.0";
 
-        private Window _mainWindow;
+        private object _mainWindow;
 
         public ModernController()
             : base(TYPE, VERSION)
@@ -33,7 +36,7 @@ namespace Kiwi.Client.Modules.Controllers.Modern
 
         public double GlobalVolume { get; set; } = 1.0;
 
-        public Window MainWindow => _mainWindow;
+        public Window MainWindow => (Window)_mainWindow;
 
         public Task StartAsync()
         {
@@ -59,7 +62,7 @@ namespace Kiwi.Client.Modules.Controllers.Modern
 
         protected override void OnUnload()
         {
-            var window = _mainWindow;
+            var window = (Window)_mainWindow;
             _mainWindow = null;
             window?.Dispatcher.Invoke(window.Close);
         }
@@ -68,7 +71,7 @@ namespace Kiwi.Client.Modules.Controllers.Modern
         {
             if (_mainWindow == null)
                 _mainWindow = new Window { Title = ModuleId ?? ModuleType };
-            _mainWindow.Show();
+            ((Window)_mainWindow).Show();
         }
     }
 }
