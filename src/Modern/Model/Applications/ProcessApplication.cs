@@ -79,7 +79,10 @@ namespace Kiwi.Client.Modern.Model.Applications
         private const int HOW_LONG_TO_WAIT_BEFORE_TERMINATION_AFTER_PARENT_EXITED = 10000;
         private const int EXIT_CODE_LEFT_WITHOUT_DIED = -15;
 
+        private const int HOW_LONG_TO_WAIT_FOR_BASIC_SETTINGS = 30000;
+
         private readonly LoggerLiteJob _loggerJob;
+        private readonly BasicSettingsProcessedJob _basicSettingsProcessedJob = new BasicSettingsProcessedJob();
 
         protected readonly System.Collections.Generic.List<IStartupJob> _shutdownJobs = new System.Collections.Generic.List<IStartupJob>();
         protected readonly IStartupJob[] _startupJobs;
@@ -93,7 +96,7 @@ namespace Kiwi.Client.Modern.Model.Applications
             {
                 _loggerJob,
                 new ModuleProviderJob(),
-                new BasicSettingsJob(_loggerJob)
+                new BasicSettingsJob(_loggerJob, _basicSettingsProcessedJob)
             };
         }
 
@@ -106,6 +109,10 @@ namespace Kiwi.Client.Modern.Model.Applications
                 OnExit(EXIT_STARTUP_FAILED);
                 return EXIT_STARTUP_FAILED;
             }
+
+            // The basic settings reach the logger on another thread: a helper ending before that
+            // would lose its log lines, and under Mono its exit code to that thread's abort.
+            _basicSettingsProcessedJob.Processed.WaitOne(HOW_LONG_TO_WAIT_FOR_BASIC_SETTINGS);
 
             Logger = (INiceLogger)LoggerManager.Instance.Logger;
 
@@ -140,7 +147,9 @@ namespace Kiwi.Client.Modern.Model.Applications
 
                 parentProcess.EnableRaisingEvents = true;
 
-                parentProcess.WaitForExit();
+                // Mono returns from WaitForExit at once for a process it did not start; HasExited holds.
+                while (!parentProcess.HasExited)
+                    System.Threading.Thread.Sleep(1000);
 
                 Logger?.Warning(this, "Parent process has died.");
 
@@ -150,6 +159,26 @@ namespace Kiwi.Client.Modern.Model.Applications
 
                 System.Environment.Exit(EXIT_CODE_LEFT_WITHOUT_DIED);
             }, System.Threading.Tasks.TaskCreationOptions.LongRunning);
+        }
+
+        /// <summary>
+        /// The last child of BasicSettingsJob: tells when the basic settings have been processed.
+        /// </summary>
+        private class BasicSettingsProcessedJob : IBasicSettingsSensitiveStartupJob
+        {
+            public System.Threading.ManualResetEvent Processed { get; } = new System.Threading.ManualResetEvent(false);
+
+            public bool Startup() => true;
+
+            public void Shutdown()
+            {
+            }
+
+            public bool Process(SettingsBasic settings)
+            {
+                Processed.Set();
+                return true;
+            }
         }
 
         protected bool OnStartup()
