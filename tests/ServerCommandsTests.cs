@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Kiwi.Client.Client;
+using Kiwi.Client.Client.Modules;
 using Kiwi.Client.Configuration.Confman;
 using Kiwi.Client.Configuration.Types.Settings;
 using Kiwi.Client.Modern.Model.StartupJobs;
@@ -175,6 +176,7 @@ namespace Kiwi.Client.Tests
         {
             using (var client = new RunningClient())
             {
+                Assert.True(TestSupport.WaitFor(() => ModuleManager.Instance.ServerCommunicator?.ModuleId == "KiwiServer"));
                 var newServer = TestSupport.NewTempDir();
                 Assert.True(new GeneralCompleteSettingsJob().Process(new SettingsComplete
                 {
