@@ -14,8 +14,8 @@ namespace Kiwi.Client.Tests
 {
     public class CompleteSettingsTests
     {
-        private static string Settings(string version) => $"<Settings><Info Created=\"2024-05-01 10:00\" Source=\"server\" Version=\"{version}\"/>"
-            + "<CommunicatorHighLevel Type=\"HighLevelCommunicator\" Id=\"KiwiServer\"/></Settings>";
+        private string Settings(string version) => $"<Settings><Info Created=\"2024-05-01 10:00\" Source=\"server\" Version=\"{version}\"/>"
+            + $"<CommunicatorHighLevel Type=\"HighLevelCommunicator\" Id=\"KiwiServer\" Address=\"{Path.Combine(_dir, "Server")}\"/></Settings>";
 
         private readonly MemoryLogDevice _log = TestSupport.UseMemoryLogger();
         private readonly string _dir = TestSupport.NewTempDir();
@@ -33,13 +33,14 @@ namespace Kiwi.Client.Tests
             Directory.CreateDirectory(Path.GetDirectoryName(serverSettings));
             File.WriteAllText(serverSettings, Settings("7"));
             var recorder = new RecordingJob();
-            var job = new BasicSettingsJob(new GeneralBasicSettingsProcessorJob(), new CompleteSettingsJob(recorder));
+            var job = new BasicSettingsJob(new GeneralBasicSettingsProcessorJob(), new CompleteSettingsJob(new GeneralCompleteSettingsJob(), recorder));
             try
             {
                 Assert.True(job.Startup());
                 var configLocation = SettingsManager.Instance.Settings.Basic.ConfigLocation.LocalPath;
                 Assert.True(TestSupport.WaitFor(() => recorder.Received.Count == 1 && File.Exists(configLocation), 20));
                 Assert.Equal("7", ((SettingsComplete)recorder.Received[0]).Info.Version);
+                Assert.True(_log.Contains("Nacitam settings: server, 7"));
                 Assert.Equal(Settings("7"), File.ReadAllText(configLocation));
 
                 File.WriteAllText(serverSettings, Settings("8"));
