@@ -193,3 +193,28 @@ namespace Kiwi.Client.Tests
         }
     }
 }
+
+namespace Kiwi.Client.Tests
+{
+    public class EventBusTests
+    {
+        [Fact]
+        public void HandlerWaitingForAnotherThreadThatSends_BothEventsArrive()
+        {
+            var keyboard = new System.Threading.ManualResetEventSlim();
+            var keyboardWhileHandling = false;
+            using (EventBus.Instance.SubscribeToEvent<ShowKeyboardEvent>(SubscribingModules.All, _ => keyboard.Set()))
+            using (EventBus.Instance.SubscribeToEvent<HideStatusEvent>(SubscribingModules.All, _ =>
+            {
+                System.Threading.Tasks.Task.Run(() => EventBus.Instance.SendEvent("test", "test", "1.0", new ShowKeyboardEvent(true)));
+                keyboardWhileHandling = keyboard.Wait(5000);
+            }))
+            {
+                var sent = System.Threading.Tasks.Task.Run(() => EventBus.Instance.SendEvent("test", "test", "1.0", new HideStatusEvent()));
+
+                Assert.True(sent.Wait(10000));
+                Assert.True(keyboardWhileHandling);
+            }
+        }
+    }
+}

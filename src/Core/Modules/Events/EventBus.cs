@@ -17,7 +17,7 @@ namespace Kiwi.Client.Modules.Events
             get { lock (INSTANCE_LOCK) { return _instance ?? (_instance = new EventBus()); } }
         }
 
-        private readonly ISubject<BaseEvent> _events = Subject.Synchronize(new Subject<BaseEvent>());
+        private readonly ISubject<BaseEvent> _events = new Subject<BaseEvent>();
 
         private EventBus()
         {

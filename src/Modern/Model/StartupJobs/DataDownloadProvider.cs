@@ -159,16 +159,35 @@ namespace Kiwi.Client.Modern.Model.StartupJobs
                     var downloadManager = DownloadManager.Instance.DownloadData(ml, toDir);
 
                     _ui?.TaskQueued(ml);
+                    var uiLock = new object();
+                    bool ended = false, shown = false;
                     var progressSubs = downloadManager.State.ObserveOn(Scheduler.Default).Subscribe(o =>
                     {
                         progressSubj.OnNext(o);
-                        _ui?.DownloadProgress(ml, o);
+                        lock (uiLock)
+                            if (!ended)
+                            {
+                                _ui?.DownloadProgress(ml, o);
+                                shown = true;
+                            }
                     });
 
-                    resultMedium = downloadManager.Task.Result;
-                    _ui?.TaskFinished(ml);
-
-                    progressSubs.Dispose();
+                    try
+                    {
+                        resultMedium = downloadManager.Task.Result;
+                    }
+                    finally
+                    {
+                        progressSubs.Dispose();
+                        // Dispose drops a finished state still queued: a shown window is told here, after any late state
+                        lock (uiLock)
+                        {
+                            ended = true;
+                            if (shown)
+                                _ui?.DownloadProgress(ml, new Shared.DownloadState(true, null, null));
+                        }
+                        _ui?.TaskFinished(ml);
+                    }
                 }
             }
             catch (Exception e)
