@@ -143,19 +143,21 @@ namespace Kiwi.Client.Tests
         }
 
         [Fact]
-        public void BarcodeReaderJob_PortThatDoesNotExistIsLoggedAndJobGoesOn()
+        public void BarcodeReaderJob_HwIdLookupFailingAndPortThatDoesNotExistAreLoggedAndJobGoesOn()
         {
-            UpkeepTests.SetGlobalSettings(new XElement("BarcodePortName", "/dev/kiwi-no-such-port"), new XElement("BarcodeBaudRate", 19200));
+            UpkeepTests.SetGlobalSettings(new XElement("BarcodePortName", "/dev/kiwi-no-such-port"), new XElement("BarcodeBaudRate", 19200),
+                new XElement("BarcodeHwId", "VID_0C2E"));
             var job = new BarcodeReaderJob();
             try
             {
                 Assert.True(job.Process(null));
+                Assert.True(_log.Contains("Seriovy port s hardware id 'VID_0C2E' nelze vyhledat, pouziji port '/dev/kiwi-no-such-port'."));
                 Assert.True(_log.Contains("Seriovy port '/dev/kiwi-no-such-port' ctecky carovych kodu nelze otevrit."));
                 job.Shutdown();
             }
             finally
             {
-                UpkeepTests.SetGlobalSettings(new XElement("BarcodePortName", ""));
+                UpkeepTests.SetGlobalSettings(new XElement("BarcodePortName", ""), new XElement("BarcodeHwId", ""));
             }
         }
     }

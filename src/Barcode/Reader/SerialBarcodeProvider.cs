@@ -1,5 +1,6 @@
 using System;
 using System.IO.Ports;
+using System.Management;
 using System.Threading;
 using Kiwi.Client.Configuration.Types.Log;
 using Kiwi.Client.Modules.Interfaces.Base.Interfaces;
@@ -24,6 +25,7 @@ namespace Kiwi.Client.Barcode.Reader
         }
 
         private const int READ_TIMEOUT_MS = 1000;
+        private const int REOPEN_DELAY_MS = 5000;
 
         private static readonly object INSTANCE_LOCK = new object();
         private static SerialBarcodeProvider _instance;
@@ -64,33 +66,68 @@ namespace Kiwi.Client.Barcode.Reader
         {
             lock (_portLock)
             {
+                _settings = null;
                 ClosePort();
             }
         }
 
-        private void OpenPort()
+        private bool OpenPort()
         {
-            if (string.IsNullOrEmpty(_settings?.PortName))
+            var portName = FindPortByHwId() ?? _settings?.PortName;
+            if (string.IsNullOrEmpty(portName))
             {
-                return;
+                return false;
             }
 
             SerialPort port = null;
             try
             {
-                port = new SerialPort(_settings.PortName, _settings.BaudRate) { NewLine = _settings.NewLine, ReadTimeout = READ_TIMEOUT_MS };
+                port = new SerialPort(portName, _settings.BaudRate) { NewLine = _settings.NewLine, ReadTimeout = READ_TIMEOUT_MS };
                 port.Open();
             }
             catch (Exception e)
             {
                 port?.Dispose();
-                Logger?.LogClientMsg(this, LogCriteria.Type.Error, e, $"Seriovy port '{_settings.PortName}' ctecky carovych kodu nelze otevrit.");
-                return;
+                Logger?.LogClientMsg(this, LogCriteria.Type.Error, e, $"Seriovy port '{portName}' ctecky carovych kodu nelze otevrit.");
+                return false;
             }
 
             _port = port;
-            Logger?.LogClientMsg(this, LogCriteria.Type.Info, $"Ctecka carovych kodu na portu '{_settings.PortName}' otevrena.");
+            Logger?.LogClientMsg(this, LogCriteria.Type.Info, $"Ctecka carovych kodu na portu '{portName}' otevrena.");
             new Thread(() => ReadCodes(port)) { IsBackground = true, Name = "SerialBarcodeProvider" }.Start();
+            return true;
+        }
+
+        /// <summary>
+        /// The serial port whose PnP id contains SerialPortHwId (through WMI), or null.
+        /// </summary>
+        private string FindPortByHwId()
+        {
+            var hwId = _settings?.SerialPortHwId;
+            if (string.IsNullOrEmpty(hwId))
+            {
+                return null;
+            }
+
+            try
+            {
+                using (var searcher = new ManagementObjectSearcher("SELECT DeviceID, PNPDeviceID FROM Win32_SerialPort"))
+                {
+                    foreach (var serialPort in searcher.Get())
+                    {
+                        if (((string)serialPort["PNPDeviceID"])?.IndexOf(hwId, StringComparison.OrdinalIgnoreCase) >= 0)
+                        {
+                            return (string)serialPort["DeviceID"];
+                        }
+                    }
+                }
+                Logger?.LogClientMsg(this, LogCriteria.Type.Warning, $"Seriovy port s hardware id '{hwId}' nenalezen, pouziji port '{_settings.PortName}'.");
+            }
+            catch (Exception e)
+            {
+                Logger?.LogClientMsg(this, LogCriteria.Type.Warning, e, $"Seriovy port s hardware id '{hwId}' nelze vyhledat, pouziji port '{_settings.PortName}'.");
+            }
+            return null;
         }
 
         private void ReadCodes(SerialPort port)
@@ -111,11 +148,42 @@ namespace Kiwi.Client.Barcode.Reader
                 }
                 catch (Exception e)
                 {
-                    if (port.IsOpen)
+                    Configuration settings;
+                    lock (_portLock)
                     {
+                        // a port closed by new settings or Unload ends quietly
+                        if (_port != port)
+                        {
+                            return;
+                        }
                         Logger?.LogClientMsg(this, LogCriteria.Type.Error, e, $"Cteni z portu '{port.PortName}' selhalo.");
+                        if (!_settings.HangDetection)
+                        {
+                            return;
+                        }
+                        settings = _settings;
+                        ClosePort();
                     }
+                    ReopenPort(settings);
                     return;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Hang detection: opens the port again every few seconds until it opens or new settings or Unload replace it.
+        /// </summary>
+        private void ReopenPort(Configuration settings)
+        {
+            while (true)
+            {
+                Thread.Sleep(REOPEN_DELAY_MS);
+                lock (_portLock)
+                {
+                    if (_settings != settings || _port != null || OpenPort())
+                    {
+                        return;
+                    }
                 }
             }
         }
