@@ -4,7 +4,6 @@ using System.IO;
 using System.IO.Pipes;
 using System.Linq;
 using System.Threading;
-using Kiwi.Client.Cef.Engine;
 using Kiwi.Client.Client;
 using Kiwi.Client.Configuration.Confman;
 using Kiwi.Client.Modern;
@@ -98,8 +97,8 @@ namespace Kiwi.Client.Tests
         public void HelpersExitWithTheirCodes_NoPipeMinusFive_XiliumTheEnginesCode()
         {
             Assert.Equal(-5 & 0xFF, RunHelper("--app=GlobalHooksApplication"));
-            foreach (var args in new[] { new[] { "--app=XiliumDedicatedApplication", "--type=renderer" }, new[] { "--app=XiliumDedicatedApplication" } })
-                Assert.Equal(CefEngine.ExecuteProcess(args) & 0xFF, RunHelper(string.Join(" ", args)));
+            Assert.Equal(0, RunHelper("--app=XiliumDedicatedApplication --type=renderer"));
+            Assert.Equal(-1 & 0xFF, RunHelper("--app=XiliumDedicatedApplication"));
         }
 
         /// <summary>

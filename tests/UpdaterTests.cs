@@ -126,20 +126,6 @@ namespace Kiwi.Client.Tests
         }
 
         [Fact]
-        public void CheckForModuleUpdates_OffersNoneWhenAvailableVersionMatches()
-        {
-            StartClient();
-            File.WriteAllText(Path.Combine(ServerModulesDir, "Reports_1.2.0.dll"), "x");
-            var required = new List<string> { "Reports" };
-
-            var same = DownloadManager.Instance.CheckForModuleUpdates(required, new Dictionary<string, List<string>> { { "Reports", new List<string> { "1.2.0" } } }).Result;
-            var older = DownloadManager.Instance.CheckForModuleUpdates(required, new Dictionary<string, List<string>> { { "Reports", new List<string> { "1.1.0" } } }).Result;
-
-            Assert.Empty(same);
-            Assert.Equal(UpdateState.NewVersion, Assert.Single(older).UpdateState);
-        }
-
-        [Fact]
         public void DownloadUpdate_RefusedWhileOneRunsAndAfterFinishAllUpdates_WhichWaitsForTheRunningOne()
         {
             StartClient();

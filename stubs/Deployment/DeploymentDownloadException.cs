@@ -6,18 +6,5 @@ namespace System.Deployment.Application
     [Serializable]
     public class DeploymentDownloadException : SystemException
     {
-        public DeploymentDownloadException()
-        {
-        }
-
-        public DeploymentDownloadException(string message)
-            : base(message)
-        {
-        }
-
-        public DeploymentDownloadException(string message, Exception innerException)
-            : base(message, innerException)
-        {
-        }
     }
 }

@@ -7,17 +7,8 @@ namespace System.Deployment.Application
     [Serializable]
     public class InvalidDeploymentException : SystemException
     {
-        public InvalidDeploymentException()
-        {
-        }
-
         public InvalidDeploymentException(string message)
             : base(message)
-        {
-        }
-
-        public InvalidDeploymentException(string message, Exception innerException)
-            : base(message, innerException)
         {
         }
     }

@@ -5,12 +5,6 @@ namespace System.Deployment.Application
 {
     public class UpdateCheckInfo
     {
-        internal UpdateCheckInfo(bool updateAvailable, Version availableVersion)
-        {
-            UpdateAvailable = updateAvailable;
-            AvailableVersion = availableVersion;
-        }
-
         public bool UpdateAvailable { get; }
 
         public Version AvailableVersion { get; }

@@ -12,14 +12,14 @@ namespace Kiwi.Client.StandIns
 {
     public abstract class StandInTaskModule : StandInModule<TaskModuleSettings>, IClientTaskModule
     {
-        /// <summary>
-        /// What the operating system would be asked to do, e.g. "restartoval bych pocitac".
-        /// </summary>
         protected StandInTaskModule(string moduleType, string moduleVersion)
             : base(moduleType, moduleVersion)
         {
         }
 
+        /// <summary>
+        /// What the operating system would be asked to do, e.g. "restartoval bych pocitac".
+        /// </summary>
         protected abstract string DescribeAction(object[] args);
 
         public void Execute(TimeSpan? duration, params object[] args)
