@@ -86,17 +86,26 @@ namespace Kiwi.Client.Tests
             Assert.Equal(1, Runs("zpetne spusteni"));
         }
 
+        /// <summary>
+        /// Runs planned 330, 270, ... 30 seconds ago; with a duration of 45 s only the last is still in progress.
+        /// </summary>
         [Theory]
-        [InlineData(TaskSettings.OutDatedRunCall.OnlyLast, null, null, 1)]
-        [InlineData(TaskSettings.OutDatedRunCall.List, null, null, 6)]
-        [InlineData(TaskSettings.OutDatedRunCall.List, 2L, null, 2)]
-        [InlineData(TaskSettings.OutDatedRunCall.List, null, 3L, 3)]
-        [InlineData(TaskSettings.OutDatedRunCall.DoNothing, null, null, 0)]
-        public void MissedRuns_RunOnLoadAsOutdatedRunAndLimitsSay(TaskSettings.OutDatedRunCall outdated, long? totalRunsLimit, long? repeatCount, int expected)
+        [InlineData(TaskSettings.OutDatedRunCall.OnlyLast, null, null, null, 1, null)]
+        [InlineData(TaskSettings.OutDatedRunCall.List, null, null, null, 6, null)]
+        [InlineData(TaskSettings.OutDatedRunCall.List, 2L, null, null, 2, null)]
+        [InlineData(TaskSettings.OutDatedRunCall.List, null, 3L, null, 3, null)]
+        [InlineData(TaskSettings.OutDatedRunCall.DoNothing, null, null, null, 0, null)]
+        [InlineData(TaskSettings.OutDatedRunCall.OnlyLast, null, null, 45, 1, "00:00:1")]
+        [InlineData(TaskSettings.OutDatedRunCall.List, null, null, 45, 6, "00:00:1")]
+        public void MissedRuns_RunOnLoadAsOutdatedRunAndLimitsSay(TaskSettings.OutDatedRunCall outdated, long? totalRunsLimit, long? repeatCount,
+            int? durationSeconds, int expected, string lastDuration)
         {
-            SetTask(outdated, totalRunsLimit, new RepeatDefinition(WholeSecondsAgo(330), null, TimeSpan.FromMinutes(1), repeatCount));
+            SetTask(outdated, totalRunsLimit, new RepeatDefinition(WholeSecondsAgo(330), null, TimeSpan.FromMinutes(1), repeatCount),
+                durationSeconds == null ? (TimeSpan?)null : TimeSpan.FromSeconds(durationSeconds.Value));
 
             Assert.Equal(expected, Runs("zpetne spusteni"));
+            if (lastDuration != null)
+                Assert.Contains("(duration=" + lastDuration, _log.Messages.Last(m => m.Contains("zpetne spusteni")));
         }
 
         [Fact]

@@ -127,6 +127,7 @@ namespace Kiwi.Client.ClientTasks
                     if (LastRun.ContainsKey(timing))
                     {
                         LastRun[timing] = new Tuple<DateTime?, long>(outdatedRunTime, LastRun[timing].Item2 + 1);
+                        loaded.Remove(timing);
                         SaveTaskRun();
                     }
                     else
@@ -177,7 +178,9 @@ namespace Kiwi.Client.ClientTasks
                         var lastRun = times.Value.Item1;
                         var runsCount = times.Value.Item2;
                         DateTime? outdated = null;
+                        // a saved run still in progress is run once more, with what is left of it
                         bool wholeMissing = timing.Duration != null
+                                            && loaded.ContainsKey(timing)
                                             && lastRun != null
                                             && lastRun <= DateTime.Now
                                             && lastRun.Value + timing.Duration.Value >= DateTime.Now;
@@ -219,6 +222,11 @@ namespace Kiwi.Client.ClientTasks
                             }
                         }
 
+                        if (outdated != null && OutdatedRunType == TaskSettings.OutDatedRunCall.OnlyLast)
+                        {
+                            outdated = LatestPlannedRun(outdated.Value, timing.RepeatSettings);
+                        }
+
                         return new Tuple<RunDefinition, DateTime?>(timing, outdated);
                     })
                     .ToList();
@@ -248,6 +256,19 @@ namespace Kiwi.Client.ClientTasks
                         break;
                 }
             }
+        }
+
+        /// <summary>
+        /// The latest of the runs planned from <paramref name="first"/> every Interval until now (and End).
+        /// </summary>
+        private static DateTime LatestPlannedRun(DateTime first, RepeatDefinition repeat)
+        {
+            var until = repeat.End != null && repeat.End < DateTime.Now ? repeat.End.Value : DateTime.Now;
+            if (repeat.Interval == null || repeat.Interval.Value.Ticks <= 0 || until <= first)
+            {
+                return first;
+            }
+            return first.AddTicks((until - first).Ticks / repeat.Interval.Value.Ticks * repeat.Interval.Value.Ticks);
         }
 
         public bool OutdatedExecutionCondition(params object[] args)
