@@ -87,25 +87,31 @@ namespace Kiwi.Client.Tests
         }
 
         /// <summary>
-        /// Runs planned 330, 270, ... 30 seconds ago; with a duration of 45 s only the last is still in progress.
+        /// Runs planned from the start every interval (once without it); with a duration of 45 s only the last
+        /// of the runs 330, 270, ... 30 seconds ago is still in progress. Quartz fires none of them late.
         /// </summary>
         [Theory]
-        [InlineData(TaskSettings.OutDatedRunCall.OnlyLast, null, null, null, 1, null)]
-        [InlineData(TaskSettings.OutDatedRunCall.List, null, null, null, 6, null)]
-        [InlineData(TaskSettings.OutDatedRunCall.List, 2L, null, null, 2, null)]
-        [InlineData(TaskSettings.OutDatedRunCall.List, null, 3L, null, 3, null)]
-        [InlineData(TaskSettings.OutDatedRunCall.DoNothing, null, null, null, 0, null)]
-        [InlineData(TaskSettings.OutDatedRunCall.OnlyLast, null, null, 45, 1, "00:00:1")]
-        [InlineData(TaskSettings.OutDatedRunCall.List, null, null, 45, 6, "00:00:1")]
-        public void MissedRuns_RunOnLoadAsOutdatedRunAndLimitsSay(TaskSettings.OutDatedRunCall outdated, long? totalRunsLimit, long? repeatCount,
-            int? durationSeconds, int expected, string lastDuration)
+        [InlineData(TaskSettings.OutDatedRunCall.OnlyLast, null, 330, 60, null, null, 1, null)]
+        [InlineData(TaskSettings.OutDatedRunCall.List, null, 330, 60, null, null, 6, null)]
+        [InlineData(TaskSettings.OutDatedRunCall.List, 2L, 330, 60, null, null, 2, null)]
+        [InlineData(TaskSettings.OutDatedRunCall.List, null, 330, 60, 3L, null, 3, null)]
+        [InlineData(TaskSettings.OutDatedRunCall.DoNothing, null, 330, 60, 3L, null, 0, null)]
+        [InlineData(TaskSettings.OutDatedRunCall.OnlyLast, null, 330, 60, null, 45, 1, "00:00:1")]
+        [InlineData(TaskSettings.OutDatedRunCall.List, null, 330, 60, null, 45, 6, "00:00:1")]
+        [InlineData(TaskSettings.OutDatedRunCall.OnlyLast, null, 170, 40, 2L, 60, 1, "00:00:00")]
+        [InlineData(TaskSettings.OutDatedRunCall.List, null, 300, null, null, 60, 1, "00:00:00")]
+        [InlineData(TaskSettings.OutDatedRunCall.DoNothing, null, 300, null, null, 60, 0, null)]
+        public void MissedRuns_RunOnLoadAsOutdatedRunAndLimitsSay(TaskSettings.OutDatedRunCall outdated, long? totalRunsLimit,
+            int startSecondsAgo, int? intervalSeconds, long? repeatCount, int? durationSeconds, int expected, string lastDuration)
         {
-            SetTask(outdated, totalRunsLimit, new RepeatDefinition(WholeSecondsAgo(330), null, TimeSpan.FromMinutes(1), repeatCount),
+            SetTask(outdated, totalRunsLimit, new RepeatDefinition(WholeSecondsAgo(startSecondsAgo), null,
+                    intervalSeconds == null ? (TimeSpan?)null : TimeSpan.FromSeconds(intervalSeconds.Value), repeatCount),
                 durationSeconds == null ? (TimeSpan?)null : TimeSpan.FromSeconds(durationSeconds.Value));
 
             Assert.Equal(expected, Runs("zpetne spusteni"));
             if (lastDuration != null)
                 Assert.Contains("(duration=" + lastDuration, _log.Messages.Last(m => m.Contains("zpetne spusteni")));
+            Assert.False(TestSupport.WaitFor(() => Runs() > 0, 1));
         }
 
         [Fact]

@@ -219,6 +219,12 @@ namespace Kiwi.Client.ClientTasks
                                         outdated = potentialNextRun;
                                     }
                                 }
+                                else if (lastRun == null && timing.RepeatSettings.Interval == null && timing.RepeatSettings.Start != null
+                                         && timing.RepeatSettings.Start <= DateTime.Now)
+                                {
+                                    // a one-off run whose start passed before it ran
+                                    outdated = timing.RepeatSettings.Start;
+                                }
                             }
                         }
 
@@ -259,11 +265,17 @@ namespace Kiwi.Client.ClientTasks
         }
 
         /// <summary>
-        /// The latest of the runs planned from <paramref name="first"/> every Interval until now (and End).
+        /// The latest of the runs planned from <paramref name="first"/> every Interval until now (and End),
+        /// no later than the RepeatCount-th run from Start.
         /// </summary>
         private static DateTime LatestPlannedRun(DateTime first, RepeatDefinition repeat)
         {
             var until = repeat.End != null && repeat.End < DateTime.Now ? repeat.End.Value : DateTime.Now;
+            if (repeat.Start != null && repeat.Interval != null && repeat.RepeatCount != null
+                && repeat.Start.Value.AddTicks(repeat.Interval.Value.Ticks * (repeat.RepeatCount.Value - 1)) < until)
+            {
+                until = repeat.Start.Value.AddTicks(repeat.Interval.Value.Ticks * (repeat.RepeatCount.Value - 1));
+            }
             if (repeat.Interval == null || repeat.Interval.Value.Ticks <= 0 || until <= first)
             {
                 return first;

@@ -119,6 +119,8 @@ namespace Kiwi.Client.ClientTasks
             {
                 sb = sb.WithInterval(TimeSpan.Zero).WithRepeatCount(0);
             }
+            // missed runs are RunOutdatedTasks' alone: a late trigger skips them
+            sb = sb.WithMisfireHandlingInstructionNextWithRemainingCount();
 
             var tb = TriggerBuilder.Create().WithSchedule(sb);
             if (timing.Start.HasValue)
