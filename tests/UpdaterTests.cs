@@ -133,7 +133,7 @@ namespace Kiwi.Client.Tests
             using (var http = new LocalHttp { Gate = new SemaphoreSlim(0) })
             {
                 http.Files["Slow_1.0.0.dll"] = new byte[] { 1, 2, 3 };
-                var slow = new ModuleUpdateDefinition("Slow", "1.0.0", null, new Uri(http.Root + "Slow_1.0.0.dll"), UpdateState.NewModule);
+                var slow = new ModuleUpdateDefinition("Slow", "1.0.0", "5289df737df57326fcdd22597afb1fac" /* MD5 of 1, 2, 3 */, new Uri(http.Root + "Slow_1.0.0.dll"), UpdateState.NewModule);
                 try
                 {
                     var first = UpdaterManager.Instance.DownloadUpdate(slow);
@@ -164,9 +164,39 @@ namespace Kiwi.Client.Tests
         }
 
         [Fact]
+        public void DownloadUpdate_FalseOnWrongHashOrUnmovedFile_FaultedDownloadLeavesNextOneRunning()
+        {
+            StartClient();
+            var onServer = Path.Combine(ServerModulesDir, "Reports_1.0.0.dll");
+            File.WriteAllText(onServer, "reports");
+            var installed = Path.Combine(ModulesDir, "Reports_1.0.0.dll");
+            var waiting = Path.Combine(SettingsManager.Instance.Settings.Basic.DynamicModulesUpdateDirectoryPath.LocalPath, "Reports_1.0.0.dll");
+            var wrongHash = new ModuleUpdateDefinition("Reports", "1.0.0", "0", new Uri(onServer), UpdateState.NewModule);
+
+            Assert.False(UpdaterManager.Instance.DownloadUpdate(wrongHash).Result);
+            Assert.False(File.Exists(installed) || File.Exists(waiting));
+
+            Directory.Delete(ModulesDir);
+            Assert.False(UpdaterManager.Instance.DownloadUpdate("Reports").Result);
+            Assert.True(File.Exists(waiting));
+            Directory.CreateDirectory(ModulesDir);
+
+            var basic = SettingsManager.Instance.Settings.Basic;
+            var updatesDir = basic.DynamicModulesUpdateDirectoryPath;
+            basic.DynamicModulesUpdateDirectoryPath = null;
+            Assert.ThrowsAny<Exception>(() => UpdaterManager.Instance.DownloadUpdate(wrongHash).Result);
+            Assert.ThrowsAny<Exception>(() => UpdaterManager.Instance.DownloadUpdates(new List<ModuleUpdateDefinition> { wrongHash }).Result);
+            basic.DynamicModulesUpdateDirectoryPath = updatesDir;
+
+            Assert.True(UpdaterManager.Instance.DownloadUpdate("Reports").Result);
+            Assert.Equal("reports", File.ReadAllText(installed));
+        }
+
+        [Fact]
         public void ClickOnceTimingAndUpdateCommand_AnsweredWithErrorWhileCheckingForUpdates()
         {
             StartClient();
+            Assert.False(UpdaterManager.Instance.ClickOnceCheck().Result);
             var results = new List<UpdateResult>();
             var job = new ClickOnceUpdaterJob();
             using (EventBus.Instance.SubscribeToEvent<UpdatePlatformResponseEvent>(SubscribingModules.All, e => { lock (results) results.Add(e.Result); }))

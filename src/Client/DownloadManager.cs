@@ -85,7 +85,12 @@ namespace Kiwi.Client.Client
                         bool success = downloadingTask.Result;
                         if (success)
                         {
-                            string hash = requiredModule.Hash;
+                            string hash;
+                            using (MD5 md5 = MD5.Create())
+                            using (var stream = File.OpenRead(downSavePath.LocalPath))
+                            {
+                                hash = BitConverter.ToString(md5.ComputeHash(stream)).Replace("-", "").ToLower();
+                            }
                             if (requiredModule.Hash == hash)
                             {
                                 Uri nextPath = new Uri(Path.Combine(targetFolderPath.LocalPath, fileName));
@@ -94,23 +99,24 @@ namespace Kiwi.Client.Client
                                 {
                                     if (File.Exists(nextPath.LocalPath))
                                     {
-                                        File.Delete(nextPath.LocalPath);
-                                        File.Move(downSavePath.LocalPath, nextPath.LocalPath);
+                                        File.Copy(downSavePath.LocalPath, nextPath.LocalPath, true);
+                                        File.Delete(downSavePath.LocalPath);
                                     }
                                     else
                                     {
                                         File.Move(downSavePath.LocalPath, nextPath.LocalPath);
                                     }
                                 }
-                                catch (Exception)
+                                catch (Exception e)
                                 {
+                                    LoggerManager.Instance.Logger.LogClientMsg(this, Configuration.Types.Log.LogCriteria.Type.Error, e, "Nepodarilo se presunout stazeny modul: " + requiredModule.ModuleType + ", v. " + requiredModule.ModuleVersion + ".");
+                                    success = false;
                                 }
-
-                                success = true;
                             }
                             else
                             {
                                 LoggerManager.Instance.Logger.LogClientMsg(this, Configuration.Types.Log.LogCriteria.Type.Error, "Chybne stazeny modul: " + requiredModule.ModuleType + ", v. " + requiredModule.ModuleVersion + " (loc: " + requiredModule.DownloadLocation + ").");
+                                File.Delete(downSavePath.LocalPath);
                                 success = false;
                             }
                         }
@@ -246,7 +252,7 @@ namespace Kiwi.Client.Client
             if (required != null && (required.MimeType == "application/vlc"
                 || required.MimeType == "application/x-kiwi-sattv"))
             {
-                return CommunicationModule.DownloadData(required, null);
+                return CommunicationModule?.DownloadData(required, null) ?? new DownloadResult<Medium>(Task.Factory.StartNew(() => (Medium)null), new Subject<DownloadState>());
             }
 
             if (required != null)

@@ -29,7 +29,7 @@ namespace Kiwi.Client.Client
 				}
 
 				SendHwReport(cancellationToken);
-			}, cancellationToken);
+			}, cancellationToken, TaskCreationOptions.LongRunning, TaskScheduler.Default);
 		}
 
 		/// <summary>

@@ -149,7 +149,7 @@ namespace Kiwi.Client.Client
 				{
 					try
 					{
-						subj.Wait();
+						subj.DefaultIfEmpty().Wait();
 					}
 					catch (Exception e)
 					{

@@ -190,14 +190,15 @@ namespace Kiwi.Client.Client
 					{
 						Uri destinationModulePath = new Uri(Path.Combine(modulesPath.LocalPath, Path.GetFileName(updateFileItemPath)));
 
-						// The old file is deleted first because File.Move does not overwrite an
-						// existing target.
+						// The old file is overwritten by a copy, because File.Move does not overwrite an
+						// existing target; the update file is deleted only once the copy is in place.
 						if (File.Exists(destinationModulePath.LocalPath))
 						{
-							File.Delete(destinationModulePath.LocalPath);
+							File.Copy(updateFileItemPath, destinationModulePath.LocalPath, true);
+							File.Delete(updateFileItemPath);
 						}
-
-						File.Move(updateFileItemPath, destinationModulePath.LocalPath);
+						else
+							File.Move(updateFileItemPath, destinationModulePath.LocalPath);
 					}
 					catch (Exception e)
 					{

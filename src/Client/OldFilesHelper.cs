@@ -190,7 +190,7 @@ namespace Kiwi.Client.Client
 			{
 				if (cancellationToken.IsCancellationRequested) return false;
 
-				if (d.IsReady && d.Name == driveName)
+				if (d.IsReady && string.Equals(d.Name, driveName, StringComparison.OrdinalIgnoreCase))
 				{
 					return d.TotalSize * percentFree / 100 > d.TotalFreeSpace;
 				}
@@ -262,7 +262,7 @@ namespace Kiwi.Client.Client
 				return false;
 			}
 
-			return false;
+			return true;
 		}
 
 		private static bool TryDeleteDirectory(string path)
@@ -290,7 +290,7 @@ namespace Kiwi.Client.Client
 				return false;
 			}
 
-			return false;
+			return true;
 		}
 
 		private static void CleanupFolder(FilePath folder, string filterPattern, CancellationToken token)

@@ -167,7 +167,7 @@ namespace Kiwi.Client.Client
             {
                 // Archives are visited in descending name order; for example,
                 // 2_platform_update.zip is read before 1_platform_update.zip.
-                foreach( var zipFile in Directory.GetFiles("D:\\", "*_platform_update.zip").ToList().OrderByDescending(i=>i))
+                foreach( var zipFile in Directory.GetFiles(drive + "\\", "*_platform_update.zip").ToList().OrderByDescending(i=>i))
                 {
                     bool alreadyFired = false;
                     using (ZipFile zip = ZipFile.Read(zipFile))

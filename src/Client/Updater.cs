@@ -123,7 +123,7 @@ namespace Kiwi.Client.Client
                 {
                     try
                     {
-                        waitSubj.Wait();
+                        waitSubj.DefaultIfEmpty().Wait();
                     }
                     catch (Exception ex)
                     {

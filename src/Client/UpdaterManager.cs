@@ -152,24 +152,29 @@ namespace Kiwi.Client.Client
                                 _CurrentUpdates = task;
                                 _UpdateRunning = true;
 
-                                // DownloadModule returns a completion task plus per-module
-                                // progress streams; only the task is used, and blocking on Result
-                                // keeps the lock held and the flag set until the whole download
-                                // ends.
-                                Tuple<Task<Dictionary<ModuleUpdateDefinition, bool>>, Dictionary<ModuleUpdateDefinition, IObservable<DownloadState>>> _res = DownloadManager.Instance.DownloadModule(
-                                    download,
-                                    SettingsManager.Instance.Settings.Basic.DynamicModulesDirectoryPath,
-                                    SettingsManager.Instance.Settings.Basic.DynamicModulesUpdateDirectoryPath);
-
-
-                                if (_res != null && _res.Item1 != null)
+                                try
                                 {
-                                    result = _res.Item1.Result;
-                                }
+                                    // DownloadModule returns a completion task plus per-module
+                                    // progress streams; only the task is used, and blocking on Result
+                                    // keeps the lock held and the flag set until the whole download
+                                    // ends.
+                                    Tuple<Task<Dictionary<ModuleUpdateDefinition, bool>>, Dictionary<ModuleUpdateDefinition, IObservable<DownloadState>>> _res = DownloadManager.Instance.DownloadModule(
+                                        download,
+                                        SettingsManager.Instance.Settings.Basic.DynamicModulesDirectoryPath,
+                                        SettingsManager.Instance.Settings.Basic.DynamicModulesUpdateDirectoryPath);
 
-                                // Cleared only after Result returns, so later callers see the
-                                // manager busy for the entire download.
-                                _UpdateRunning = false;
+
+                                    if (_res != null && _res.Item1 != null)
+                                    {
+                                        result = _res.Item1.Result;
+                                    }
+                                }
+                                finally
+                                {
+                                    // Cleared only after Result returns or throws, so later callers
+                                    // see the manager busy for the entire download.
+                                    _UpdateRunning = false;
+                                }
                             }
                             else LoggerManager.Instance.Logger.LogClientMsg(typeof (Updater), Config.Log.LogCriteria.Type.Error,
                                 "Snaha provest update zatimco uz jiny update bezi - selhani Lock.");
@@ -208,17 +213,22 @@ namespace Kiwi.Client.Client
                                 _CurrentUpdate = task;
                                 _UpdateRunning = true;
 
-                                Tuple<Task<bool>, IObservable<DownloadState>> _res = DownloadManager.Instance.DownloadModule(
-                                    download,
-                                    SettingsManager.Instance.Settings.Basic.DynamicModulesDirectoryPath,
-                                    SettingsManager.Instance.Settings.Basic.DynamicModulesUpdateDirectoryPath);
-
-                                if (_res != null && _res.Item1 != null)
+                                try
                                 {
-                                    result = _res.Item1.Result;
-                                }
+                                    Tuple<Task<bool>, IObservable<DownloadState>> _res = DownloadManager.Instance.DownloadModule(
+                                        download,
+                                        SettingsManager.Instance.Settings.Basic.DynamicModulesDirectoryPath,
+                                        SettingsManager.Instance.Settings.Basic.DynamicModulesUpdateDirectoryPath);
 
-                                _UpdateRunning = false;
+                                    if (_res != null && _res.Item1 != null)
+                                    {
+                                        result = _res.Item1.Result;
+                                    }
+                                }
+                                finally
+                                {
+                                    _UpdateRunning = false;
+                                }
                             }
                             else LoggerManager.Instance.Logger.LogClientMsg(typeof(Updater), Config.Log.LogCriteria.Type.Error,
                                 "Snaha provest update zatimco uz jiny update bezi - selhani Lock.");
@@ -276,7 +286,7 @@ namespace Kiwi.Client.Client
             {
                 bool result = false;
 
-                var ad = ApplicationDeployment.CurrentDeployment;
+                var ad = ApplicationDeployment.IsNetworkDeployed ? ApplicationDeployment.CurrentDeployment : null;
                 var updateCheck = ClickOnceCheckForUpdates(ad);
 
                 if (updateCheck != null)

@@ -64,7 +64,6 @@ namespace Kiwi.Client.Client.Modules
       try
       {
         container.ComposeParts(modules);
-        catalog.Dispose();
         return modules;
       }
       catch (CompositionException compositionException)
@@ -79,6 +78,10 @@ namespace Kiwi.Client.Client.Modules
       {
         LoggerManager.Instance.Logger.LogClientMsg(this, LogCriteria.Type.CRITICAL, e);
       }
+      finally
+      {
+        catalog.Dispose();
+      }
       return null;
     }
 
@@ -90,7 +93,6 @@ namespace Kiwi.Client.Client.Modules
       try
       {
         container.ComposeParts(modules);
-        catalog.Dispose();
         return modules;
       }
       catch (CompositionException compositionException)
@@ -104,6 +106,10 @@ namespace Kiwi.Client.Client.Modules
       catch (Exception e)
       {
         LoggerManager.Instance.Logger.LogClientMsg(this, LogCriteria.Type.CRITICAL, e);
+      }
+      finally
+      {
+        catalog.Dispose();
       }
       return null;
     }
