@@ -57,6 +57,11 @@ namespace Kiwi.Client.Tests
                 SendPlay("a b.mp4");
 
                 var play = File.ReadAllText(Assert.Single(KeptPlays()));
+                LoadLogParams("off", 43200);
+                LoadLogParams("server", 600);
+                Assert.True(TestSupport.WaitFor(() => _log.Contains("Unsupported period")));
+                SendPlay("c.mp4");
+                Assert.Single(KeptPlays());
                 Assert.Contains("\"filename\":\"a b.mp4\"", play);
                 Assert.Contains("\"token\":\"key1\"", play);
                 var cron = new Quartz.CronExpression(Regex.Match(_log.Messages.Last(m => m.Contains("Analytika spustena")), "rozvrh '([^']+)'").Groups[1].Value);

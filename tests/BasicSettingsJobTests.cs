@@ -100,7 +100,7 @@ namespace Kiwi.Client.Tests
         }
 
         [Fact]
-        public void BrokenFile_IsMovedToFailAndReplacedByDefault()
+        public void BrokenFile_IsMovedToFailAndReplacedByDefaultWhichIsLoaded()
         {
             File.WriteAllText(_settingsPath, "<ClientSettings><LogDir>");
             var recorder = new RecordingJob();
@@ -108,6 +108,7 @@ namespace Kiwi.Client.Tests
             try
             {
                 Assert.True(job.Startup());
+                Assert.True(TestSupport.WaitFor(() => recorder.Received.Count == 1));
             }
             finally
             {
@@ -116,7 +117,7 @@ namespace Kiwi.Client.Tests
 
             Assert.Equal("<ClientSettings><LogDir>", File.ReadAllText(_settingsPath + ".fail"));
             Assert.Equal(SettingsManager.CreateDefaultBasicSettingsString(), File.ReadAllText(_settingsPath));
-            Assert.Empty(recorder.Received);
+            Assert.Same(recorder.Received[0], SettingsManager.Instance.Settings.Basic);
         }
     }
 }

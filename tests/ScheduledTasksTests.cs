@@ -35,9 +35,11 @@ namespace Kiwi.Client.Tests
             return new DateTime(t.Year, t.Month, t.Day, t.Hour, t.Minute, t.Second);
         }
 
-        private void SetTask(TaskSettings.OutDatedRunCall outdated, long? totalRunsLimit, RepeatDefinition repeat, TimeSpan? duration = null)
+        private void SetTask(TaskSettings.OutDatedRunCall outdated, long? totalRunsLimit, RepeatDefinition repeat, TimeSpan? duration = null, RepeatDefinition firstRepeat = null)
         {
             var settings = new TaskSettings("Task.ScreenStandby", _id) { OutdatedRun = outdated, TotalRunsLimit = totalRunsLimit };
+            if (firstRepeat != null)
+                settings.TimeTable.Add(new RunDefinition(firstRepeat, null));
             settings.TimeTable.Add(new RunDefinition(repeat, duration));
             TaskManager.Instance.SetTasks(new List<TaskModuleSettings> { new TaskModuleSettings(settings, LoggerManager.Instance.Logger) });
         }
@@ -77,11 +79,12 @@ namespace Kiwi.Client.Tests
         public void SavedRuns_AreReadBackByTheNextClientTaskOfTheModule()
         {
             var repeat = new RepeatDefinition(WholeSecondsAgo(600), null, TimeSpan.FromHours(1), null);
-            SetTask(TaskSettings.OutDatedRunCall.List, null, repeat);
+            var withoutStart = new RepeatDefinition(null, null, TimeSpan.FromHours(1), null);
+            SetTask(TaskSettings.OutDatedRunCall.List, null, repeat, null, withoutStart);
             Assert.Equal(1, Runs("zpetne spusteni"));
             TaskManager.Instance.UnloadTasks().Wait();
 
-            SetTask(TaskSettings.OutDatedRunCall.List, null, new RepeatDefinition(repeat.Start, null, TimeSpan.FromHours(1), null));
+            SetTask(TaskSettings.OutDatedRunCall.List, null, new RepeatDefinition(repeat.Start, null, TimeSpan.FromHours(1), null), null, withoutStart);
 
             Assert.Equal(1, Runs("zpetne spusteni"));
         }

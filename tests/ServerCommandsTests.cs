@@ -107,6 +107,26 @@ namespace Kiwi.Client.Tests
             _client.Command("s.xml", "<Command Name=\"shutdown\"><Param Name=\"arg0\" Value=\"zitra\"/></Command>");
 
             Assert.True(TestSupport.WaitFor(() => _log.Contains("Nepodarilo se rozparsovat datum vzbuzeni z commandu Shutdown")));
+            Assert.False(TestSupport.WaitFor(() => _log.Contains("Task.Shutdown:"), 1));
+        }
+
+        [Fact]
+        public void SettingsFromServer_ThatCannotBeSaved_AreStillReceived()
+        {
+            var configLocation = SettingsManager.Instance.Settings.Basic.ConfigLocation.LocalPath;
+            Directory.CreateDirectory(configLocation);
+            Directory.CreateDirectory(_client.Server);
+            try
+            {
+                File.WriteAllText(Path.Combine(_client.Server, "settings.xml"), "<Settings><Info Source=\"test\" Version=\"2\"/></Settings>");
+
+                Assert.NotNull(_client.WaitForEvent<SettingsReceivedEvent>());
+                Assert.True(_log.Contains("Nepodarilo se ulozit complete settings"));
+            }
+            finally
+            {
+                Directory.Delete(configLocation);
+            }
         }
 
         [Fact]

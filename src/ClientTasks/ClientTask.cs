@@ -387,7 +387,7 @@ namespace Kiwi.Client.ClientTasks
                             long runsCount = !string.IsNullOrEmpty(el.Element("RunsCount").Value) ? long.Parse(el.Element("RunsCount").Value) : 0;
 
                             var possible = LastRun.Keys
-                                .Where(k => k.RepeatSettings.Start == startTime || k.RepeatSettings.Start == startTime.Value.AddDays(1) || k.RepeatSettings.Start == startTime.Value.AddDays(2))
+                                .Where(k => k.RepeatSettings.Start == startTime || k.RepeatSettings.Start == startTime?.AddDays(1) || k.RepeatSettings.Start == startTime?.AddDays(2))
                                 .Where(k => k.RepeatSettings.End == endTime)
                                 .Where(k => k.RepeatSettings.Interval == interval)
                                 .Where(k => k.RepeatSettings.RepeatCount == repeatCount)

@@ -79,7 +79,9 @@ namespace Kiwi.Client.Loggers
                 // file name.
                 if (DateTime.Now.Day != _lastRecordDateTime.Day)
                 {
-                    ApplyNewSettings(_currentSettings);
+                    // _loggers is held, so no other thread writes through the appenders being reopened.
+                    lock (_loggers)
+                        ApplyNewSettings(_currentSettings);
                 }
 
                 _lastRecordDateTime = DateTime.Now;

@@ -32,9 +32,9 @@ namespace Kiwi.Client.Loggers
             {
                 if (!AnyLoggerReady())
                 {
-                    // GenerateTimestamp runs inside the lambda, so the prefix is built when Recall
-                    // invokes the call, on the thread that called SetLogDevice.
-                    Remember(() => _logDevice.LogMessage(type, ex, GenerateTimestamp() + message));
+                    // The prefix is built now, so it shows the time and thread of the original call.
+                    var timestamp = GenerateTimestamp();
+                    Remember(() => _logDevice.LogMessage(type, ex, timestamp + message));
                     return;
                 }
 
@@ -51,11 +51,14 @@ namespace Kiwi.Client.Loggers
         public void SetLogDevice(ILogDevice logDevice)
         {
             // Once a non-null device is set, any further call throws.
-            if(_logDevice != null)
-                throw new NotSupportedException("It is not actually good idea to change log device during application run.");
+            lock (_lockObj)
+            {
+                if(_logDevice != null)
+                    throw new NotSupportedException("It is not actually good idea to change log device during application run.");
 
-            _logDevice = logDevice;
-            Recall();
+                _logDevice = logDevice;
+                Recall();
+            }
         }
 
         public void Dispose()

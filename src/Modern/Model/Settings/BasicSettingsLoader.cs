@@ -46,8 +46,7 @@ namespace Kiwi.Client.Modern.Model.Settings
             LoggerManager.Instance.Logger.LogClientMsg(this, LogCriteria.Type.Info, "Zalohuji stary basic settings soubor: " + BasicSettingsFilePath + ".fail");
             File.Move(BasicSettingsFilePath, BasicSettingsFilePath + ".fail");
 
-            TryCreateDefault();
-            return true;
+            return TryCreateDefault() && SettingsManager.Instance.LoadBasicSettings(File.ReadAllText(BasicSettingsFilePath)).Result.Result.OK;
         }
 
         /// <summary> Tries to create a default basic settings xml file. </summary>

@@ -147,7 +147,7 @@ namespace Kiwi.Client.Modern.Model.StartupJobs
 
         private void CloseLocalTimeProblemDialog()
         {
-            _dialog?.Dispatcher?.Invoke(new Action(() => { _dialog.Close(); }));
+            _dialog?.Dispatcher?.Invoke(new Action(() => { _dialog?.Close(); }));
         }
 
         private void ShowLocalTimeProblemDialog()

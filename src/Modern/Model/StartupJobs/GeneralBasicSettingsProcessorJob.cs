@@ -137,7 +137,14 @@ namespace Kiwi.Client.Modern.Model.StartupJobs
 			if (!string.IsNullOrEmpty(BasicSettings.ConfigLocation.LocalPath))
 			{
 				LoggerManager.Instance.Logger.LogClientMsg(this, LogCriteria.Type.Debug, "Ukladam nove stazene complete settings pro priste: " + BasicSettings.ConfigLocation.LocalPath);
-				File.WriteAllText(BasicSettings.ConfigLocation.LocalPath, loadResult.Source);
+				try
+				{
+					File.WriteAllText(BasicSettings.ConfigLocation.LocalPath, loadResult.Source);
+				}
+				catch (Exception e)
+				{
+					LoggerManager.Instance.Logger.LogClientMsg(this, LogCriteria.Type.Error, e, "Nepodarilo se ulozit complete settings: " + BasicSettings.ConfigLocation.LocalPath);
+				}
 			}
 
 			EventBus.Instance.SendEvent("client", "GeneralBasicSettingsProcessorJob", "1", new SettingsReceivedEvent());

@@ -18,6 +18,7 @@ namespace Kiwi.Client.Modern.Model.StartupJobs
 
         private CancellationTokenSource _reporterCancellationTokenSource;
         private Task _reporterTask;
+        private IDisposable _eventsDisp;
 
         public bool Startup()
         {
@@ -26,7 +27,7 @@ namespace Kiwi.Client.Modern.Model.StartupJobs
             var settingsReceivedObservable = EventBus.Instance.AsObservable<SettingsReceivedEvent>(SubscribingModules.All)
                                                       .ObserveOn(Scheduler.Default);
 
-            Observable
+            _eventsDisp = Observable
                     .Merge<BaseEvent>(playerWindowReadyObservable, settingsReceivedObservable)
                     .Throttle(TimeSpan.FromSeconds(HWR_DELAY))
                     .Subscribe(e =>
@@ -45,6 +46,7 @@ namespace Kiwi.Client.Modern.Model.StartupJobs
 
         public void Shutdown()
         {
+            _eventsDisp?.Dispose();
             CancelReporterTask();
         }
 

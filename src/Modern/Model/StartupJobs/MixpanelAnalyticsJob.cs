@@ -74,6 +74,8 @@ namespace Kiwi.Client.Modern.Model.StartupJobs
 		{
 			if (completeSett.LogParams == null || completeSett.LogParams.Type.ToLower().Equals("off"))
 			{
+				_analyticsLogDisp?.Dispose();
+				_analytics?.Stop();
 				return;
 			}
 			try

@@ -112,6 +112,8 @@ namespace Kiwi.Client.Modern.Model.StartupJobs
                 catch (Exception e)
                 {
                     LoggerManager.Instance.Logger.LogClientMsg(this, Configuration.Types.Log.LogCriteria.Type.Fatal, e, "Nepodarilo se rozparsovat datum vzbuzeni z commandu Shutdown. Prikaz neprovadim.");
+                    taskModuleShutdown.Unload();
+                    return;
                 }
             }
 
@@ -157,6 +159,8 @@ namespace Kiwi.Client.Modern.Model.StartupJobs
                 catch (Exception e)
                 {
                     LoggerManager.Instance.Logger.LogClientMsg(this, Configuration.Types.Log.LogCriteria.Type.Fatal, e, "Nepodarilo se rozparsovat datum vzbuzeni z commandu Shutdown. Prikaz neprovadim.");
+                    taskModuleScreenStandby.Unload();
+                    return;
                 }
             }
 
@@ -188,7 +192,7 @@ namespace Kiwi.Client.Modern.Model.StartupJobs
 
         private void ProcessIncomingCommand_DynamicContent(ClientCommand command)
         {
-            var playLengthSeconds = TimeSpan.FromSeconds(Double.Parse(command.Params["playLength"]));
+            var playLengthSeconds = TimeSpan.FromSeconds(Double.Parse(command.Params["playLength"], CultureInfo.InvariantCulture));
             var playLength = new Configuration.Types.PlayLength(Configuration.Types.PlayLength.ContentEndedType.AfterPeriod, playLengthSeconds);
             EventBus.Instance.SendEvent("client", "client", "1", new DynamicContentClickEvent(command.Params["mediumUri"], playLength, command.Params["mimeType"], "", 1, "monitor", "primary"));
         }

@@ -10,6 +10,8 @@ namespace Kiwi.Client.Modern.Model.StartupJobs
 {
     class UsbDiscJob : IBasicSettingsSensitiveStartupJob
     {
+        private IDisposable _driveDetectedDisp;
+
         #region Implementation of IStartupJob
 
         public bool Startup()
@@ -19,6 +21,7 @@ namespace Kiwi.Client.Modern.Model.StartupJobs
 
         public void Shutdown()
         {
+            _driveDetectedDisp?.Dispose();
             USBDiscWatcher.Instance.Stop();
         }
 
@@ -42,8 +45,8 @@ namespace Kiwi.Client.Modern.Model.StartupJobs
 
         private bool OnBasicSettingsChanged(SettingsBasic basicSettings)
         {
-            
-            USBDiscWatcher.Instance.DriveDetectedObs()
+            _driveDetectedDisp?.Dispose();
+            _driveDetectedDisp = USBDiscWatcher.Instance.DriveDetectedObs()
                 .ObserveOn(Scheduler.Default)
                 .Subscribe(UsbDriveDetected);
 

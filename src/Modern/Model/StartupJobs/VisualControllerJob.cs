@@ -76,6 +76,7 @@ namespace Kiwi.Client.Modern.Model.StartupJobs
                 return false;
             }
 
+            this._globalVolumeEventDisp?.Dispose();
             this._globalVolumeEventDisp =
                 EventBus.Instance.SubscribeToEvent<GlobalVolumeEvent>(SubscribingModules.All,
                     gvolEvent => { controller.GlobalVolume = gvolEvent.Volume; });
