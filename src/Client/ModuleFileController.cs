@@ -17,7 +17,7 @@ using LogType = Kiwi.Client.Configuration.Types.Log.LogCriteria.Type;
 namespace Kiwi.Client.Client
 {
 	/// <summary>
-	/// Tøída, která má na starosti aktualizaci souborù
+	/// Třída, která má na starosti aktualizaci souborů
 	/// </summary>
 	public class ModuleFileController
 	{
@@ -32,7 +32,7 @@ namespace Kiwi.Client.Client
 		private static ModuleFileController instance = null;
 
 		/// <summary>
-		/// Instance se vytvoøí pøi prvním pøístupu.
+		/// Instance se vytvoří při prvním přístupu.
 		/// Cesta k instanci je ModuleFileController.Instance......
 		/// </summary>
 		/// <example>
@@ -62,13 +62,13 @@ namespace Kiwi.Client.Client
 		}
 
 		/// <summary>
-		/// Oznaèí modul k smazání
+		/// Označí modul k smazání
 		/// </summary>
 		/// <param name="modulesDirPath">Cesta k aktuálnímu modulu</param>
 		/// <param name="moduleFolderName">Název složky modulu</param>
 		public void MarkModuleToDelete(Uri modulesDirPath, string moduleFolderName)
 		{
-			//Pokud existuje adresáø pro moduly
+			//Pokud existuje adresář pro moduly
 			if (Directory.Exists(modulesDirPath.LocalPath))
 			{
 				// A marker is written only when the module folder itself exists, so unknown names
@@ -94,9 +94,9 @@ namespace Kiwi.Client.Client
 		}
 
 		/// <summary>
-		/// Odstraní složky, které jsou oznaèené k odstranìní pøíponou .delete
+		/// Odstraní složky, které jsou označené k odstranění příponou .delete
 		/// </summary>
-		/// <param name="modulesDirPath">Cesta k modulùm</param>
+		/// <param name="modulesDirPath">Cesta k modulům</param>
 		/// <param name="deletedModulesDestination">Cesta ke složce se smazanými moduly</param>
 		public void DeleteMarkedModules(Uri modulesDirPath, Uri deletedModulesDestination)
 		{
@@ -165,7 +165,7 @@ namespace Kiwi.Client.Client
 		}
 
 		/// <summary>
-		/// Pøesune obsah ze složky s aktualizacemi do složky s moduly
+		/// Přesune obsah ze složky s aktualizacemi do složky s moduly
 		/// </summary>
 		/// <param name="updatesPath">Složka s aktualizacemi</param>
 		/// <param name="modulesPath">Složka s moduly</param>
