@@ -10,6 +10,7 @@ using Kiwi.Client.Client;
 using Kiwi.Client.Common.Interfaces;
 using Kiwi.Client.Configuration.Types.Log;
 using Kiwi.Client.Configuration.Types.Settings;
+using Kiwi.Client.Modern.Model.Applications;
 using Kiwi.Client.Modern.Model.Interfaces;
 using Kiwi.Client.Modern.Model.Settings;
 
@@ -137,7 +138,7 @@ namespace Kiwi.Client.Modern.Model.StartupJobs
                 {
                     LoggerManager.Instance.Logger?.LogClientMsg(this, LogCriteria.Type.DELIVERY_ERROR,
                         $"Startup job {child.GetType()} nedokazal zpracovat BasicSettings. Prerusuji nacitani.");
-                    ShutdownApplication(-5);
+                    ShutdownApplication(KiwiClientApplication.EXIT_BASIC_SETTINGS_PROCESSOR_ERROR);
                     return;
                 }
             }

@@ -7,6 +7,7 @@ using Kiwi.Client.Common;
 using Kiwi.Client.Common.Shared.Ui;
 using Kiwi.Client.Configuration.Interfaces;
 using Kiwi.Client.Configuration.Types.Settings;
+using Kiwi.Client.Modern.Model.Applications;
 using Kiwi.Client.Modern.Model.Interfaces;
 using Kiwi.Client.Modules.Events;
 using Kiwi.Client.Modules.Events.Events;
@@ -69,7 +70,7 @@ namespace Kiwi.Client.Modern.Model.StartupJobs
 
 
 				app?.Dispatcher.CheckedInvoke(() => {
-					Application.Current.Shutdown(-2);
+					Application.Current.Shutdown(KiwiClientApplication.EXIT_CLICK_ONCE_UPDATE);
 				});
 			}
 		}

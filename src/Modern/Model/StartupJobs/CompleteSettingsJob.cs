@@ -4,6 +4,7 @@ using System.Reactive.Linq;
 using Kiwi.Client.Client;
 using static Kiwi.Client.Configuration.Types.Log.LogCriteria;
 using Kiwi.Client.Configuration.Types.Settings;
+using Kiwi.Client.Modern.Model.Applications;
 using Kiwi.Client.Modern.Model.Interfaces;
 using Kiwi.Client.Modern.Model.Settings;
 using Kiwi.Client.Modules.Interfaces.Base.Types;
@@ -73,7 +74,7 @@ namespace Kiwi.Client.Modern.Model.StartupJobs
                 if (!child.Process(completeSett))
                 {
                     Client.LoggerManager.Instance.Logger?.LogClientMsg(this, Type.Critical, $"Startup job {child.GetType()} nedokazal zpracovat CompleteSettings. Prerusuji nacitani.");
-                    ShutdownApplication(-4);
+                    ShutdownApplication(KiwiClientApplication.EXIT_COMPLETE_SETTINGS_PROCESSOR_ERROR);
                     return;
                 }
             }
