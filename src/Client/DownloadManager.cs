@@ -221,7 +221,7 @@ namespace Kiwi.Client.Client
                                 if (setting != null)
                                 {
                                     string next = m.UriToPath(setting.UriPath);
-                                    Directory.CreateDirectory(Path.GetDirectoryName((string)next));
+                                    Directory.CreateDirectory(Path.GetDirectoryName(next));
                                     File.Copy(file, next, true);
                                     LoggerManager.Instance.Logger.LogClientMsg(this, Configuration.Types.Log.LogCriteria.Type.Notice, "Migrace - " + file + " : soubor uspesne namigrovan na umisteni " + next);
                                 }
@@ -266,12 +266,12 @@ namespace Kiwi.Client.Client
                 {
                     try
                     {
-                        if (!Directory.Exists((string)PathDirectory.GetFolderPath(KnownFolder.ApplicationLocal, "subtitles")))
+                        if (!Directory.Exists(PathDirectory.GetFolderPath(KnownFolder.ApplicationLocal, "subtitles")))
                         {
-                            Directory.CreateDirectory((string)PathDirectory.GetFolderPath(KnownFolder.ApplicationLocal, "subtitles"));
+                            Directory.CreateDirectory(PathDirectory.GetFolderPath(KnownFolder.ApplicationLocal, "subtitles"));
                         }
 
-                        path = (string)PathDirectory.GetFolderPath(KnownFolder.ApplicationLocal, Path.Combine("subtitles", HttpUtility.UrlDecode(required.UriPath.Segments.Last())));
+                        path = PathDirectory.GetFolderPath(KnownFolder.ApplicationLocal, Path.Combine("subtitles", HttpUtility.UrlDecode(required.UriPath.Segments.Last())));
 
                         XmlDocument xmlDoc = new XmlDocument();
                         XmlNode docNode = xmlDoc.CreateXmlDeclaration("1.0", "UTF-8", null);
@@ -288,7 +288,7 @@ namespace Kiwi.Client.Client
                                 productsNode.AppendChild(address);
                             }
 
-                        xmlDoc.Save((string)PathDirectory.GetFolderPath(KnownFolder.ApplicationLocal, Path.Combine("subtitles", HttpUtility.UrlDecode(required.UriPath.Segments.Last()) + ".xml")));
+                        xmlDoc.Save(PathDirectory.GetFolderPath(KnownFolder.ApplicationLocal, Path.Combine("subtitles", HttpUtility.UrlDecode(required.UriPath.Segments.Last()) + ".xml")));
                     }
                     catch (System.Exception ex)
                     {
@@ -448,7 +448,7 @@ namespace Kiwi.Client.Client
             {
                 return null;
             }
-            string extension = Path.GetExtension((string)medium.Location.LocalPath);
+            string extension = Path.GetExtension(medium.Location.LocalPath);
             if (string.IsNullOrEmpty(extension) || extension.ToLower() != ".zip")
             {
                 return medium;
@@ -462,7 +462,7 @@ namespace Kiwi.Client.Client
             int indexOfToken = medium.Location.LocalPath.LastIndexOf(Path.DirectorySeparatorChar.ToString(), StringComparison.InvariantCultureIgnoreCase);
             string fileNameWithUnderscore = medium.Location.LocalPath.Remove(indexOfZip).Remove(0, indexOfToken + 1);
 
-            string targetPath = Path.Combine((string)PathDirectory.GetFolderPath(KnownFolder.ApplicationLocal), "components", fileNameWithUnderscore);
+            string targetPath = Path.Combine(PathDirectory.GetFolderPath(KnownFolder.ApplicationLocal), "components", fileNameWithUnderscore);
 
             ExtractArchive(medium.Location.LocalPath, targetPath);
 

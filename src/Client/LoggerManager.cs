@@ -29,7 +29,7 @@ namespace Kiwi.Client.Client
 
         public void UnloadLogger()
         {
-            DumpCreator.SetLogger((INiceLogger)null);
+            DumpCreator.SetLogger(null);
             Logger = null;
         }
     }

@@ -16,11 +16,11 @@ namespace Kiwi.Client.Client
     public class ServerCommunicator : IClientCommunicationHighLevelModule
     {
         private IClientCommunicationHighLevelModule Module { get; set; }
-        public string ModuleType => ((IClientModuleBase)Module).ModuleType;
-        public string ModuleVersion => ((IClientModuleBase)Module).ModuleVersion;
-        public string ModuleId => ((IClientModuleBase)Module).ModuleId;
-        public ModuleState State => ((IClientModuleBase)Module).State;
-        public IObservable<StateChange> StateChangedObs => ((IClientModuleBase)Module).StateChangedObs;
+        public string ModuleType => Module.ModuleType;
+        public string ModuleVersion => Module.ModuleVersion;
+        public string ModuleId => Module.ModuleId;
+        public ModuleState State => Module.State;
+        public IObservable<StateChange> StateChangedObs => Module.StateChangedObs;
 
         public ServerCommunicator(IClientCommunicationHighLevelModule module)
         {
@@ -35,12 +35,12 @@ namespace Kiwi.Client.Client
 
         public InitResult Init(CommunicationHighLevelModuleSettings settings)
         {
-            return ((IClientModuleBase<CommunicationHighLevelModuleSettings>)Module).Init(settings);
+            return Module.Init(settings);
         }
 
         public void Unload()
         {
-            ((IClientModuleBase<CommunicationHighLevelModuleSettings>)Module).Unload();
+            Module.Unload();
         }
 
         public Task ConnectAsync()
@@ -86,7 +86,7 @@ namespace Kiwi.Client.Client
 
         public InitResult ApplyNewSettings(CommunicationHighLevelModuleSettings settings)
         {
-            return ((IClientModuleBase<CommunicationHighLevelModuleSettings>)Module).ApplyNewSettings(settings);
+            return Module.ApplyNewSettings(settings);
         }
     }
 }

@@ -139,7 +139,6 @@ namespace Kiwi.Client.Client.Modules
         {
             lock (_getModuleLock)
             {
-                var ret = default(T);
                 try
                 {
 
@@ -149,7 +148,7 @@ namespace Kiwi.Client.Client.Modules
                 catch (Exception e)
                 {
                     LoggerManager.Instance.Logger.LogClientMsg(this, LogCriteria.Type.Error, e, "Chyba při získávání modulu.");
-                    return ret;
+                    return default(T);
                 }
             }
         }

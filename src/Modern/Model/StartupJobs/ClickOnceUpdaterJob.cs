@@ -81,7 +81,7 @@ namespace Kiwi.Client.Modern.Model.StartupJobs
 		{
 			UpdaterManager.Instance
 				.ClickOnceUpdate()
-				.ContinueWith(task => { var updated = task.Result; OnUpdateFinished(updated); } );
+				.ContinueWith(task => OnUpdateFinished(task.Result));
 		}
 
 	}

@@ -27,8 +27,7 @@ namespace Kiwi.Client.Modern.Model.StartupJobs
         public CompleteSettingsJob(params ICompleteSettingsSensitiveStartupJob[] children)
         {
             Children = children;
-            var jchildren = (IStartupJob[]) children;
-            _startupJobsRunner = new StartupJobsRunner(jchildren);
+            _startupJobsRunner = new StartupJobsRunner(children);
         }
 
         public bool Startup()

@@ -71,7 +71,7 @@ namespace Kiwi.Client.Modern.Model.StartupJobs
                 // model tasky. first - if not finished => what of whole; second => percent of tasks finished
                 var itemPartPerTaskLen = 1 / (double)_totalTasks;
                 var taskPart = (o.IsFinished ? 1 : (o.PercentDone ?? 0) / 100) * itemPartPerTaskLen;
-                var tasksFinished = (int)(_totalTasks - _waitingTasks);
+                var tasksFinished = _totalTasks - _waitingTasks;
 
                 _progressWindowDataContext.MediumName = ml?.Name;
                 _progressWindowDataContext.PercentDone = (itemPartPerTaskLen * tasksFinished + taskPart) * 100;

@@ -66,7 +66,7 @@ namespace Kiwi.Client.Modern.Model.StartupJobs
                     return;
                 }
                 var newPath = Path.Combine(dir, fileName);
-                if (!File.Exists(newPath) && File.Exists((string)analyticsJsPath))
+                if (!File.Exists(newPath) && File.Exists(analyticsJsPath))
                 {
                     File.Copy(analyticsJsPath, newPath);
                 }
@@ -100,7 +100,7 @@ namespace Kiwi.Client.Modern.Model.StartupJobs
                 var profilesDir = PathDirectory.GetFolderPath(KnownFolder.Profiles);
                 if (Directory.Exists(profilesDir))
                 {
-                    foreach (var dir in Directory.GetDirectories(profilesDir).Where(d => d != (string)xCefCache))
+                    foreach (var dir in Directory.GetDirectories(profilesDir).Where(d => d != xCefCache))
                     {
                         // smaže všechny podsložky (kromě svého cef_cache)
                         TryDelete(dir);
@@ -142,7 +142,7 @@ namespace Kiwi.Client.Modern.Model.StartupJobs
                 return;
             }
 
-            if (Directory.EnumerateFileSystemEntries((string)dir).Any())
+            if (Directory.EnumerateFileSystemEntries(dir).Any())
             {
                 return;
             }

@@ -157,10 +157,10 @@ namespace Kiwi.Client.Modern.Model.StartupJobs
 
                 LoggerManager.Instance.Logger.LogClientMsg(this, LogCriteria.Type.Warning, "Nenalezen Controller modul, nacitam ModernController.");
 
-                dynamic innerSettings = (completeSett.VisualController).InnerModuleSettings;
+                dynamic innerSettings = completeSett.VisualController.InnerModuleSettings;
 
                 ControllerSettings moderControllerSettings = new ControllerSettings("ModernController",
-                    (completeSett.VisualController).Id,
+                    completeSett.VisualController.Id,
                     innerSettings,
                     completeSett.VisualController.AppLayout,
                     1);
