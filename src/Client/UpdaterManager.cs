@@ -158,15 +158,15 @@ namespace Kiwi.Client.Client
                                     // progress streams; only the task is used, and blocking on Result
                                     // keeps the lock held and the flag set until the whole download
                                     // ends.
-                                    Tuple<Task<Dictionary<ModuleUpdateDefinition, bool>>, Dictionary<ModuleUpdateDefinition, IObservable<DownloadState>>> _res = DownloadManager.Instance.DownloadModule(
+                                    Tuple<Task<Dictionary<ModuleUpdateDefinition, bool>>, Dictionary<ModuleUpdateDefinition, IObservable<DownloadState>>> downloadResult = DownloadManager.Instance.DownloadModule(
                                         download,
                                         SettingsManager.Instance.Settings.Basic.DynamicModulesDirectoryPath,
                                         SettingsManager.Instance.Settings.Basic.DynamicModulesUpdateDirectoryPath);
 
 
-                                    if (_res != null && _res.Item1 != null)
+                                    if (downloadResult != null && downloadResult.Item1 != null)
                                     {
-                                        result = _res.Item1.Result;
+                                        result = downloadResult.Item1.Result;
                                     }
                                 }
                                 finally
@@ -215,14 +215,14 @@ namespace Kiwi.Client.Client
 
                                 try
                                 {
-                                    Tuple<Task<bool>, IObservable<DownloadState>> _res = DownloadManager.Instance.DownloadModule(
+                                    Tuple<Task<bool>, IObservable<DownloadState>> downloadResult = DownloadManager.Instance.DownloadModule(
                                         download,
                                         SettingsManager.Instance.Settings.Basic.DynamicModulesDirectoryPath,
                                         SettingsManager.Instance.Settings.Basic.DynamicModulesUpdateDirectoryPath);
 
-                                    if (_res != null && _res.Item1 != null)
+                                    if (downloadResult != null && downloadResult.Item1 != null)
                                     {
-                                        result = _res.Item1.Result;
+                                        result = downloadResult.Item1.Result;
                                     }
                                 }
                                 finally
@@ -257,15 +257,15 @@ namespace Kiwi.Client.Client
                 
                 bool result = false;
 
-                var _checkTask = commService.CheckForUpdatesAsync(new List<string>() { moduleType });
+                var checkTask = commService.CheckForUpdatesAsync(new List<string>() { moduleType });
                 // Proceeds only when the server answers with exactly one definition of the
                 // requested type. For example, asking for "printer" and getting one "printer"
                 // entry downloads it; no answer, two entries or another type gives false.
-                if (_checkTask != null && _checkTask.Result != null && _checkTask.Result.Count == 1 && _checkTask.Result[0].ModuleType == moduleType)
+                if (checkTask != null && checkTask.Result != null && checkTask.Result.Count == 1 && checkTask.Result[0].ModuleType == moduleType)
                 {
                     // The nested call runs as its own task and is waited on here, so that
                     // overload's busy check and AllowUpdating test still apply.
-                    result = DownloadUpdate(_checkTask.Result.First()).Result;
+                    result = DownloadUpdate(checkTask.Result.First()).Result;
                 }
                 else
                 {

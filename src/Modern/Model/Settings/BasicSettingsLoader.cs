@@ -29,9 +29,9 @@ namespace Kiwi.Client.Modern.Model.Settings
                 return false;
             }
 
-            string defaultString = File.ReadAllText(BasicSettingsFilePath);
+            string settingsString = File.ReadAllText(BasicSettingsFilePath);
 
-            var content = SettingsManager.Instance.LoadBasicSettings(defaultString);
+            var content = SettingsManager.Instance.LoadBasicSettings(settingsString);
 
             if (content.Result.Result.OK) 
             {

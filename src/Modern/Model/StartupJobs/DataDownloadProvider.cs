@@ -156,12 +156,12 @@ namespace Kiwi.Client.Modern.Model.StartupJobs
                     // else - stahne se do cache
                     var toDir = new Uri(PathDirectory.GetFolderPath(KnownFolder.MediaCache));
 
-                    var downloadManager = DownloadManager.Instance.DownloadData(ml, toDir);
+                    var downloadResult = DownloadManager.Instance.DownloadData(ml, toDir);
 
                     _ui?.TaskQueued(ml);
                     var uiLock = new object();
                     bool ended = false, shown = false;
-                    var progressSubs = downloadManager.State.ObserveOn(Scheduler.Default).Subscribe(o =>
+                    var progressSubs = downloadResult.State.ObserveOn(Scheduler.Default).Subscribe(o =>
                     {
                         progressSubj.OnNext(o);
                         lock (uiLock)
@@ -174,7 +174,7 @@ namespace Kiwi.Client.Modern.Model.StartupJobs
 
                     try
                     {
-                        resultMedium = downloadManager.Task.Result;
+                        resultMedium = downloadResult.Task.Result;
                     }
                     finally
                     {

@@ -50,14 +50,14 @@ namespace Kiwi.Client.Modern.Model.StartupJobs
                     return;
                 }
 
-                var keyboardClientModule = new IOSettings("KeyboardClientModule", "KiwiClient_KeyboardClientModule", null);
-                var src = new IOModuleSettings(keyboardClientModule, _logger);
-                _keyboardModule = ModuleSupplier.Instance.GetModule<IClientIOModule>(keyboardClientModule);
+                var keyboardSettings = new IOSettings("KeyboardClientModule", "KiwiClient_KeyboardClientModule", null);
+                var moduleSettings = new IOModuleSettings(keyboardSettings, _logger);
+                _keyboardModule = ModuleSupplier.Instance.GetModule<IClientIOModule>(keyboardSettings);
                 if (_keyboardModule == null)
                 {
                     LoggerManager.Instance.Logger?.LogClientMsg(this, LogCriteria.Type.DEBUG, "Nepodarilo se nacist modul klavesnice.");
                 }
-                _keyboardModule?.Init(src);
+                _keyboardModule?.Init(moduleSettings);
             }
         }
     }

@@ -87,9 +87,9 @@ namespace Kiwi.Client.Modern.Model.StartupJobs
                 MigrateSafelyFromNewer(sourceFolder, destinationFolder);
 
                 // Assets
-                var sourceFolder2 = PathDirectory.GetFolderPath(KnownFolder.ClientData, "Assets/ErrorPages");
-                var destinationFolder2 = PathDirectory.GetFolderPath(KnownFolder.ClientDataErrorPages);
-                MigrateSafelyFromOlder(sourceFolder2, destinationFolder2);
+                var errorPagesSourceFolder = PathDirectory.GetFolderPath(KnownFolder.ClientData, "Assets/ErrorPages");
+                var errorPagesDestinationFolder = PathDirectory.GetFolderPath(KnownFolder.ClientDataErrorPages);
+                MigrateSafelyFromOlder(errorPagesSourceFolder, errorPagesDestinationFolder);
                 DeleteIfEmpty(PathDirectory.GetFolderPath(KnownFolder.ClientData, "Assets"));
 
                 // cef_cache
